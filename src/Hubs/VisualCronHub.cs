@@ -1,0 +1,765 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Configuration;
+using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hubs;
+using VisualCron;
+using VisualCronAPI;
+using VisualCronWebClient.Classes.Common;
+using VisualCronWebClient.Classes.Logic;
+using VisualCronWebClient.Classes.Objects;
+using VisualCronWebClient.Models;
+
+namespace VisualCronWebClient.Hubs
+{
+    // ReSharper disable once ClassNeverInstantiated.Global
+    [HubName("visualCron")]
+    public class VisualCronHub : Hub
+    {
+        // Called by javascript for starting SignalR connection
+        public bool Start(string aspSessionId, int offset)
+        {
+            // Any failure, including no stored session matching the id, ends in the catch, and the
+            // browser gets false instead of an exception.
+            try
+            {
+                var httpContext = Context.Request.GetHttpContext();
+                // The session id must belong to the browser making this request
+                var sessionCookie = httpContext.Request.Cookies[GetSessionCookieName()];
+                // The supplied id must match the session cookie of this request exactly, by
+                // ordinal comparison. A missing cookie or an empty id refuses the start.
+                if (sessionCookie == null || string.IsNullOrEmpty(aspSessionId) ||
+                    !string.Equals(sessionCookie.Value, aspSessionId, StringComparison.Ordinal))
+                {
+                    return false;
+                }
+                // From here on, later hub calls find this session by Context.ConnectionId, so this
+                // assignment must happen before any of them.
+                var session = VisualCronLogic.VisualCronSessions.Find(x => x.AspNetSessionId == aspSessionId);
+                // Set current SignalR client id to visualcron session
+                session.SignalRClientId = Context.ConnectionId;
+                // Set client culture for clients
+                if (httpContext.Request.UserLanguages != null)
+                {
+                    // Only the first and most preferred language is kept.
+                    session.ClientCulture = httpContext.Request.UserLanguages[0];
+                }
+                // Get time zone offset
+                session.TimeZoneOffset = new TimeSpan(TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours -
+                                                      offset, 0, 0);
+                // Runs last, so listeners see the new connection id, culture and offset.
+                session.ConnectionStateChanged();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads the configured session cookie name and falls back to the default ASP.NET name when
+        /// none is set. The check in Start depends on it.
+        /// </summary>
+        private static string GetSessionCookieName()
+        {
+            var section = WebConfigurationManager.GetSection("system.web/sessionState") as SessionStateSection;
+            return section != null && !string.IsNullOrEmpty(section.CookieName)
+                ? section.CookieName
+                : "ASP.NET_SessionId";
+        }
+
+        /// <summary>
+        /// Failures are not thrown to the browser. They are reported back to this connection
+        /// through SendConnectionError with the exception message.
+        /// </summary>
+        public void Connect(string connectionId, string username, string password)
+        {
+            try
+            {
+                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                if (_VCSession == null)
+                {
+                    throw new ArgumentException("Context.ConnectionId");
+                }
+
+                var vCConnection = ConnectionLogic.GetConnection(_VCSession, connectionId);
+                if (vCConnection == null)
+                {
+                    throw new ArgumentException("connectionId");
+                }
+                
+                // An empty username or password falls back to the value stored on the saved
+                // connection, so a saved login can connect without prompting.
+                string vCUser = string.IsNullOrEmpty(username) ? vCConnection.Username : username;
+                string vCPass = string.IsNullOrEmpty(password) ? vCConnection.Password : password;
+                VisualCronLogic.Connect(vCConnection.Host, vCUser, vCPass, _VCSession, vCConnection.IsLocalServer,
+                    vCConnection.ConnectionId.ToString(), vCConnection.UseCompression, vCConnection.UseAD);
+            }
+            catch (Exception e)
+            {
+                SignalRLogic.SendConnectionError(Context.ConnectionId, connectionId, false, e.Message);
+            }
+        }
+
+        public bool Disconnect(string connectionId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VCConnection c = ConnectionLogic.GetConnection(_VCSession, connectionId);
+                return VisualCronLogic.Disconnect(_VCSession, c.UserServerId);
+            }
+            return false;
+        }
+
+        public void ServerState(string serverId, bool state)
+        {
+            if (!(String.IsNullOrEmpty(serverId)))
+            {
+                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                if (_VCSession != null)
+                {
+                    VisualCronLogic.SetServerState(_VCSession, serverId, state);
+                }
+            }
+        }
+
+        public bool GetServerState(string serverId)
+        {
+            bool b = false;
+            var server = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+            if (server != null)
+            {
+                b = server.On;
+            }
+            return b;
+        }
+
+        public List<JobDTO> GetJobs(string serverId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                return _VCSession.GetJobsDTO(serverId);
+            }
+            return null;
+        }
+
+        public void ActivateJob(string serverId, string jobId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.JobActivate(_VCSession, serverId, jobId);
+            }
+        }
+
+        public void DeactivateJob(string serverId, string jobId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.JobDeactivate(_VCSession, serverId, jobId);
+            }
+        }
+
+        public void RemoveJob(string serverId, string jobId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.JobRemove(_VCSession, serverId, jobId);
+            }
+        }
+
+        public void RunJob(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.JobStart(_VCSession, serverId, jobId, taskId);
+            }
+        }
+
+        public void StopJob(string serverId, string jobId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.JobStop(_VCSession, serverId, jobId);
+            }
+        }
+
+        // Tasks
+        public List<TaskDTO> GetTasks(string serverId, string jobId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                return _VCSession.GetTasksDTO(serverId, jobId);
+            }
+            return null;
+        }
+
+        public void ActivateTask(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.TaskActivate(_VCSession, serverId, taskId);
+            }
+        }
+
+        public void DeactivateTask(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.TaskDeactivate(_VCSession, serverId, taskId);
+            }
+        }
+
+        public void RunTask(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.TaskStart(_VCSession, serverId, jobId, taskId);
+            }
+        }
+
+        public void StopTask(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.TaskStop(_VCSession, serverId, jobId, taskId);
+            }
+        }
+
+        public void RemoveTask(string serverId, string jobId, string taskId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                VisualCronLogic.RemoveTask(_VCSession, serverId, taskId);
+            }
+        }
+
+        public List<VCConnection> AddUpdateConnection(string connectionId, string host, string username, string password,
+            string port, bool isLocalServer, bool useCompression, bool useAD, bool promptPassword)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+
+            if (_VCSession != null)
+            {
+                ConnectionLogic.AddUpdateConnection(_VCSession, connectionId, host, username, password, port,
+                    isLocalServer, useCompression, useAD, promptPassword);
+                var connections = _VCSession.Connections;
+                // Only local (IPC) connections are renamed here. Their name becomes user@host:IPC,
+                // with an "[AD] " prefix when AD is used, and their port shows as "IPC".
+                foreach (
+                    var connection in
+                        connections.Where(connection => connection.IsLocalServer))
+                {
+                    if (connection.IsLocalServer)
+                    {
+                        if (connection.UseAD)
+                        {
+                            connection.Name = "[AD] " + connection.Username + "@" + connection.Host +
+                                              ":IPC";
+                        }
+                        else
+                        {
+                            connection.Name = connection.Username + "@" +
+                                              connection.Host + ":IPC";
+                        }
+                    }
+                    else
+                    {
+                        if (connection.UseAD)
+                        {
+                            connection.Name = "[AD] " + Environment.UserName +
+                                              "@" + connection.Host + ":" + connection.Port;
+                        }
+                        else
+                        {
+                            connection.Name = connection.Username +
+                                              "@" + connection.Host + ":" + connection.Port;
+                        }
+                    }
+
+                    if (connection.IsLocalServer)
+                    {
+                        connection.PortStr = "IPC";
+                    }
+                    else
+                    {
+                        connection.PortStr = connection.Port.ToString();
+                    }
+                }
+                // Returns the session's full list after the change, so the browser can redraw all
+                // connections.
+                return connections;
+            }
+            return null;
+        }
+
+        public List<VCConnection> RemoveConnection(string connectionId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                ConnectionLogic.RemoveConnection(_VCSession, connectionId);
+                return _VCSession.Connections;
+            }
+            return null;
+        }
+
+        public string GetCurrentServerTime(string serverId)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null)
+            {
+                string time = VisualCronLogic.GetServerTime(_VCSession, serverId);
+                return time;
+            }
+            // When no session is found, the browser receives the literal text "null", not a null
+            // value.
+            return "null";
+        }
+
+        public void SaveGridSizeColumns(int gridType, string columnName, int columnWidth)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                GridSettingLogic.SaveColumnWidth(_VCSession.Profile, gridType, columnName, columnWidth);
+            }
+        }
+
+        public void SaveGridHideColumns(int gridType, string columnName, bool columnHide)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                GridSettingLogic.SaveColumnVisibility(_VCSession.Profile, gridType, columnName, columnHide);
+            }
+        }
+
+        public void SaveGridOrderColumns(int gridType, string columnName, int columnIndex)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                GridSettingLogic.SaveColumnOrder(_VCSession.Profile, gridType, columnName, columnIndex);
+            }
+        }
+
+        public List<ColumnSetting> GetColumnSetting(int gridType)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                var list = GridSettingLogic.GetColumnsSetting(_VCSession.Profile, gridType);
+                // No saved settings yields null rather than an empty list.
+                if (list == null)
+                {
+                    return null;
+                }
+                // Sorted by Index so the client can lay the columns out in the saved order.
+                return list.OrderBy(s => s.Index)
+                    .Select(
+                        setting =>
+                            new ColumnSetting
+                            {
+                                Index = setting.Index,
+                                Name = setting.Name,
+                                Visibility = setting.Visibility,
+                                Width = setting.Width
+                            })
+                    .ToList();
+            }
+            return null;
+        }
+
+        public OutputModel GetOutputValue(string serverId, string jobId, string taskId, OutputInfoClass.OutputT type, bool full = false)
+        {
+            // Any failure becomes a visible error text in the output pane rather than a hub error.
+            try
+            {
+                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                // Without read permission on the jobs tab, the result is empty output with the
+                // full-output button disabled.
+                if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+                    SecPermissionsClass.ActionT.Read, true))
+                {
+                    var output = GridDataSource.GetOutput(_VCSession, serverId, jobId, taskId, type, full);
+
+                    // Decides whether the "full output" button is enabled. It is given the output
+                    // already fetched.
+                    bool isEnabled = GridDataSource.GetFullOutputButtonState(_VCSession, serverId, jobId, taskId, type, output);
+
+                    return new OutputModel
+                    {
+                        Output = output, IsEnabled = isEnabled
+                    };
+                }
+                return new OutputModel { Output = "" , IsEnabled = false};
+            }
+            catch
+            {
+                return new OutputModel { Output = "500 (Internal Server Error)", IsEnabled = false };
+            }
+        }
+
+        public OutputModel GetHistoryOutputValue(string serverId, string taskId, string guid, OutputInfoClass.OutputT type)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+                SecPermissionsClass.ActionT.Read, true))
+            {
+                var output = GridDataSource.GetTaskHistoryOut(_VCSession, serverId, taskId, guid, type);
+                // History output never offers the full-output button.
+                return new OutputModel { Output = output, IsEnabled = false };
+            }
+            return new OutputModel { Output = "", IsEnabled = false };
+        }
+
+        public List<CheckModel> CheckTaskExist(IEnumerable<JobsData> jobsData)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            var vcModel = new List<CheckModel>();
+            foreach (var jobdata in jobsData)
+            {
+                var tasks = GridDataSource.GetTasks(_VCSession, jobdata.serverId, jobdata.jobId);
+                // A null task list and an empty one both report Exist as false.
+                bool exist = tasks != null;
+                if (exist)
+                {
+                    exist = tasks.Count > 0;
+                }
+                vcModel.Add(new CheckModel
+                {
+                    Id = jobdata.jobId,
+                    Exist = exist
+                });
+            }
+            return vcModel;
+        }
+
+        public List<CheckModel> CheckConditionsExist(string serverId)
+        {
+            var server = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+            return
+                server.Conditions.GetAll()
+                    .Select(conditionSet => new {conditionSet, existTasks = conditionSet.Conditions.Count > 0})
+                    .Select(b => new CheckModel {Id = b.conditionSet.Id, Exist = b.existTasks})
+                    .ToList();
+        }
+
+        public List<CheckModel> CheckRunningJobExist(string serverId, int type)
+        {
+            var list = new List<CheckModel>();
+            var server = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+            // Lists every job process currently on the server, each marked as existing. The type
+            // argument is not used.
+            foreach (var task in server.Processes.GetJobProcesses())
+            {
+                list.Add(new CheckModel
+                {
+                    Id = task.UniqueId.ToString(),
+                    Exist = true
+                });
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Each call adds new handlers and removes none, so calling twice for the same type
+        /// delivers every event twice. The SignalR client id is read once and captured, so events
+        /// go to the connection that subscribed. An unknown type throws.
+        /// </summary>
+        public void AddEventHandler(string objectType, string serverId)
+        {
+            string signalRClientId = VisualCronLogic.GetByClientId(Context.ConnectionId).SignalRClientId;
+            switch (objectType)
+            {
+                case "btnCertificates":
+                    VisualCronAPI.Certificates.CertificateAddedStatic += (ref Server server, CertificateClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Certificates.CertificateRemovedStatic += (ref Server server, CertificateClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Certificates.CertificateUpdatedStatic += (ref Server server, CertificateClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnConditions":
+                    VisualCronAPI.Conditions.ConditionSetAddedStatic += (ref Server server, ConditionSetClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Conditions.EventConditionSetRemovedStatic += (ref Server server, ConditionSetClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Conditions.ConditionSetUpdatedStatic += (ref Server server, ConditionSetClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Conditions.ConditionAddedStatic += (ref Server server, ConditionClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Conditions.ConditionRemovedStatic += (ref Server server, ConditionClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Conditions.ConditionUpdatedStatic += (ref Server server, ConditionClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnConnections":
+                    VisualCronAPI.Connections.ConnectionAddedStatic += (ref Server server, ConnectionClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Connections.ConnectionRemovedStatic += (ref Server server, ConnectionClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Connections.ConnectionUpdatedStatic += (ref Server server, ConnectionClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnCredentials":
+                    VisualCronAPI.Credentials.CredentialAddedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Credentials.CredentialRemovedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Credentials.CredentialUpdatedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnNetDrives":
+                    VisualCronAPI.NetworkDrives.NetworkDriveAddedStatic += (ref Server server, NetworkDriveClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.NetworkDrives.NetworkDriveRemovedStatic += (ref Server server, NetworkDriveClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.NetworkDrives.NetworkDriveUpdatedStatic += (ref Server server, NetworkDriveClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnNotification":
+                    VisualCronAPI.Notifications.NotificationAddedStatic += (ref Server server, TaskNotificationClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.Notifications.NotificationRemovedStatic += (ref Server server, TaskNotificationClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.Notifications.NotificationUpdatedStatic += (ref Server server, TaskNotificationClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnPgpKeyRings":
+                    VisualCronAPI.PGPKeyRings.PGPKeyRingAddedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
+                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                    VisualCronAPI.PGPKeyRings.PGPKeyRingRemovedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                            objectType);
+                    VisualCronAPI.PGPKeyRings.PGPKeyRingUpdatedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                    break;
+                case "btnVariables":
+                    // Unlike the other cases, which attach to static events for all servers,
+                    // variables attach to the instance events of the one server named by serverId.
+                    var variablesServer = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+                    variablesServer.Variables.VariableAdded +=
+                        (ref Server vCServer, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectAdded(signalRClientId, vCServer.UserServerId, serverObject,
+                                objectType);
+                    variablesServer.Variables.VariableRemoved +=
+                        (ref Server vCServer, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectRemoved(signalRClientId, vCServer.UserServerId, serverObject,
+                                objectType);
+                    variablesServer.Variables.VariableUpdated +=
+                        (ref Server vCServer, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectUpdated(signalRClientId, vCServer.UserServerId, serverObject,
+                                objectType);
+                    break;
+                case "btnClientConnections":
+                    VisualCronAPI.ClientConnections.ClientConnectionAddedStatic += (ref Server serverObject, ClientConnectionClass clientConnection) =>
+                    {
+                        SignalRLogic.ServerObjectAdded(signalRClientId, serverObject.UserServerId, clientConnection,
+                            objectType);
+                    };
+
+                    VisualCronAPI.ClientConnections.ClientConnectionRemovedStatic+= (ref Server serverObject, ClientConnectionClass
+                                                       clientConnection) => 
+                        SignalRLogic.ServerObjectRemoved(signalRClientId, serverObject.UserServerId, clientConnection, objectType);
+                    
+                    VisualCronAPI.ClientConnections.ClientConnectionUpdatedStatic += (ref Server serverObject, ClientConnectionClass clientConnection) =>
+                    {
+                        SignalRLogic.ServerObjectUpdated(signalRClientId, serverObject.UserServerId, clientConnection,
+                            objectType);
+                    };
+                    break;
+                case "btnRunningJobs":
+                    VisualCronAPI.Processes.JobProcessStartedStatic +=
+                        (ref Server server, VCJobProcessClass process) =>
+                        {
+                            // The elapsed time is the server's clock minus the process start, in
+                            // ticks. Example: a process started 90 seconds ago gives 900,000,000
+                            // ticks.
+                            SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId,
+                                new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
+                                    (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
+                        };
+
+                    VisualCronAPI.Processes.JobProcessEndedStatic +=
+                        (ref Server server, VCJobProcessClass process) =>
+                        {
+                            SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId,
+                                new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
+                                    (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
+                        };
+
+                    VisualCronAPI.Processes.JobProcessUpdatedStatic +=
+                        (ref Server server, VCJobProcessClass process) =>
+                        {
+                            SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId,
+                                new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
+                                    (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
+                        };
+
+                    VisualCronAPI.Processes.TaskProcessStartedStatic +=
+                        (ref Server server, VCTaskProcessClass process) =>
+                        {
+                            SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, process, objectType);
+                        };
+
+                    VisualCronAPI.Processes.TaskProcessEndedStatic +=
+                        (ref Server server, VCTaskProcessClass process) =>
+                        {
+                            SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, process,
+                                objectType);
+                        };
+
+                    VisualCronAPI.Processes.TaskProcessUpdatedStatic +=
+                        (ref Server server, VCTaskProcessClass process) =>
+                        {
+                            SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, process, objectType);
+                        };
+                    break;
+                default:
+                    throw new InvalidOperationException("AddEventHandler");
+            }
+        }
+
+        public IEnumerable<JobHistory> GetJobHistory(string serverId, string jobId, string dateTimeStart, string dateTimeEnd)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+                SecPermissionsClass.ActionT.Read, true))
+            {
+                // DateTime.Parse uses the server's current culture. A string it cannot read throws
+                // back to the caller.
+                var list = GridDataSource.GetJobsHistoryModelsList(_VCSession, serverId, jobId,
+                    DateTime.Parse(dateTimeStart), DateTime.Parse(dateTimeEnd));
+                return list;
+            }
+            return null;
+        }
+
+        public IEnumerable<TaskHistory> GetTaskHistory(string serverId, string jobId, string guid)
+        {
+            // Any failure returns null to the browser.
+            try
+            {
+                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                return GridDataSource.GetTaskHistoryList(_VCSession, serverId, jobId, guid);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The result is one flat list whose order encodes the tree. The client depends on that
+        /// order to rebuild the hierarchy.
+        /// </summary>
+        public IEnumerable<RunningJobsModel> GetRunningJobs(string serverId, RunningJobsViewStyle type)
+        {
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+
+            switch (type)
+            {
+                case RunningJobsViewStyle.JobTaskTaskProcess:
+                {
+                    var jobs = vcSession
+                        .GetRunningJobsDTO(serverId).ToList();
+                    var list =
+                        jobs.ToList();
+                    // Each running job is followed by its tasks, and then by the processes of each
+                    // of those tasks. Example: J1, T1, T2, P(T1), P(T2), then J2.
+                    foreach (
+                        var taskModelsList in
+                            jobs.Select(
+                                jobsModel =>
+                                    vcSession.GetRunningTaskDTO(serverId, jobsModel.UniqueId).ToList()))
+                    {
+                        list =
+                            list.Concat(taskModelsList)
+                                .ToList();
+                        list = taskModelsList.Select(
+                            taskModel => vcSession.GetRunningTaskProcessDTO(serverId, taskModel.UniqueId))
+                            .Aggregate(list,
+                                (current, tp) => current.Concat(tp).ToList());
+                    }
+                    return list;
+                }
+                case RunningJobsViewStyle.JobProcessTaskProcess:
+                {
+                    var vcJobs =
+                        vcSession.GetRunningVCJobsDTO(serverId)
+                            .ToList();
+                    var list =
+                        vcJobs.ToList();
+                    // Each job DTO is followed by the task processes of that job.
+                    return vcJobs.Select(jM => vcSession.GetRunningTaskProcessDTO(serverId, jM.UniqueId))
+                        .Aggregate(list,
+                            (current, tp) => current.Concat(tp).ToList());
+                }
+                case RunningJobsViewStyle.TaskProcess:
+                {
+                    // An empty job id is passed to request task processes without a job filter.
+                    return vcSession.GetRunningTaskProcessDTO(serverId, "");
+                }
+                default:
+                    throw new InvalidOperationException();
+            }
+        }
+
+        public void SaveClientSettings(ClientSettingsModel settings)
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                UserProfileLogic.SaveClientSettings(_VCSession.Profile, settings);
+            }
+        }
+
+        public ClientSettingsModel GetClientSettings()
+        {
+            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (_VCSession != null && _VCSession.Profile != null)
+            {
+                return UserProfileLogic.GetClientSettings(_VCSession.Profile);
+            }
+            return null;
+        }
+
+        public void SendPopupTaskResponse(string userServerId, string dialogResult, MessageClass message, PopupTaskModel[] model)
+        {
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
+            {
+                vcSession.SendPopupTaskResponse(userServerId, dialogResult, message, model);
+            }
+        }
+
+        /// <summary>
+        /// This method does nothing. Calling it only gives the client a cheap round trip to keep
+        /// the connection in use.
+        /// </summary>
+        public void KeepAlive() { }
+    }
+}
