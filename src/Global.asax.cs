@@ -68,7 +68,7 @@ namespace VisualCronWebClient
 
             // The database is migrated to the latest version at startup; a SqlException is
             // ignored, so the site still starts when the database cannot be reached.
-            var initializer = new MigrateDatabaseToLatestVersion<VCEntities, DbConfiguration>();
+            var initializer = new MigrateDatabaseToLatestVersion<VCEntities, Data.Migration.DbConfiguration>();
             using (var db = new VCEntities())
             {
                 Database.SetInitializer(initializer);
