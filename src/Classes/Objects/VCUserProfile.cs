@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace VisualCronWebClient.Classes.Objects
+{
+    /// <summary>
+    /// A signed-in user's profile. Connections stays null until it is loaded from the database.
+    /// </summary>
+    public class VCUserProfile
+    {
+        public int Id { get; set; }
+        public string UserOpenId { get; set; }
+        public string FriendlyOpenId { get; set; }
+        public List<ConnectionProfileDTO> Connections { get; set; }
+    }
+}
