@@ -18,7 +18,7 @@ namespace VisualCronWebClient.Tests
     /// </summary>
     public sealed class SiteFixture : IDisposable
     {
-        public const int Port = 8095;
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("TEST_PORT") ?? "8095");
         public static readonly Uri BaseUri = new Uri("http://127.0.0.1:" + Port + "/");
         private readonly Process _site;
 
