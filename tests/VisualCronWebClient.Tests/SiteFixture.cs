@@ -24,7 +24,7 @@ namespace VisualCronWebClient.Tests
 
         public SiteFixture()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
+            var root = Environment.GetEnvironmentVariable("SITE_ROOT") ?? AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "start.sh"))) root = Path.GetDirectoryName(root);
             var start = new ProcessStartInfo("bash", "start.sh") { WorkingDirectory = root, UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = Port.ToString();
@@ -81,13 +81,17 @@ namespace VisualCronWebClient.Tests
             return Http.GetAsync(path).Result.Content.ReadAsStringAsync().Result;
         }
 
-        /// <summary>Opens the Index page, then starts the hub for this page's session.</summary>
-        public Browser Open()
+        /// <summary>
+        /// Opens the Index page, then starts the hub for this page's session; subscribe registers
+        /// push handlers before the connection starts.
+        /// </summary>
+        public Browser Open(Action<IHubProxy> subscribe = null)
         {
             Get("");
             SessionId = Cookies.GetCookies(SiteFixture.BaseUri)["ASP.NET_SessionId"].Value;
             Connection = new HubConnection(SiteFixture.BaseUri.ToString()) { CookieContainer = Cookies };
             Hub = Connection.CreateHubProxy("visualCron");
+            if (subscribe != null) subscribe(Hub);
             Connection.Start(new LongPollingTransport()).Wait(60000);
             Assert.True(Hub.Invoke<bool>("Start", SessionId, 0).Result);
             return this;

@@ -191,7 +191,7 @@ namespace VisualCronWebClient.Classes.Logic
             {
                 var dbProfile = context.UserProfile.FirstOrDefault(p => p.UserOpenId == profile.UserOpenId);
 
-                if (dbProfile != null)
+                if (dbProfile != null && dbProfile.ClientSettings != null)
                     return new ClientSettingsModel { ShowJobStart = dbProfile.ClientSettings.ShowJobStart, ShowJobEnd = dbProfile.ClientSettings.ShowJobEnd };
             }
 
