@@ -147,7 +147,10 @@ namespace Microsoft.AspNet.SignalR
                     response.Write(Invoke(JObject.Parse(Form(request, "data")), connectionId, context));
                     break;
                 case "abort":
+                    // The held poll returns at once with D=1, which ends the client's stop without
+                    // waiting out the poll.
                     Connections.TryRemove(connectionId, out conn);
+                    conn.Abort();
                     break;
                 default:
                     response.StatusCode = 400;
@@ -255,6 +258,17 @@ namespace Microsoft.AspNet.SignalR
                 Token = token;
             }
 
+            private bool aborted;
+
+            internal void Abort()
+            {
+                lock (this)
+                {
+                    aborted = true;
+                    Monitor.PulseAll(this);
+                }
+            }
+
             internal void Enqueue(string message)
             {
                 lock (this)
@@ -264,7 +278,7 @@ namespace Microsoft.AspNet.SignalR
                 }
             }
 
-            /// <summary>Waits up to <paramref name="wait"/> for messages, then returns the {"C":id,"M":[...]} envelope; init adds S=1.</summary>
+            /// <summary>Waits up to <paramref name="wait"/> for messages or an abort, then returns the {"C":id,"M":[...]} envelope; init adds S=1, an abort D=1.</summary>
             internal string Poll(long acked, TimeSpan wait, bool init)
             {
                 lock (this)
@@ -273,14 +287,14 @@ namespace Microsoft.AspNet.SignalR
                     var until = DateTime.UtcNow + wait;
                     Polls++;
                     TimeSpan left;
-                    while (pending.Count == 0 && (left = until - DateTime.UtcNow) > TimeSpan.Zero)
+                    while (pending.Count == 0 && !aborted && (left = until - DateTime.UtcNow) > TimeSpan.Zero)
                     {
                         Monitor.Wait(this, left);
                     }
                     Polls--;
                     Seen = DateTime.UtcNow;
                     // C is a string: the JavaScript client ignores a falsy message id such as 0.
-                    return "{\"C\":\"" + last + "\"" + (init ? ",\"S\":1" : "") + ",\"M\":[" +
+                    return "{\"C\":\"" + last + "\"" + (init ? ",\"S\":1" : "") + (aborted ? ",\"D\":1" : "") + ",\"M\":[" +
                            string.Join(",", pending.Select(m => m.Value)) + "]}";
                 }
             }
