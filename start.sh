@@ -10,6 +10,9 @@ mkdir -p "$RUN" "$ROOT/src/App_Data"
 sed -e "s#@ROOT@#$ROOT#g" -e "s#@RUN@#$RUN#g" -e "s#@PORT@#$PORT#g" -e "s#@FCGI_PORT@#$FCGI_PORT#g" \
     "$ROOT/nginx.conf.in" > "$RUN/nginx.conf"
 export MONO_IOMAP=all
+# Each site compiles its pages under its own temp folder, so sites on other ports don't clash.
+export TMPDIR=$RUN/tmp
+mkdir -p "$TMPDIR"
 fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:$FCGI_PORT >"$RUN/mono.log" 2>&1 &
 MONO_PID=$!
 nginx -c "$RUN/nginx.conf" -g 'daemon off;' &

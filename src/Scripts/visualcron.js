@@ -544,5 +544,6 @@
   $('#history').load(url('JobLogHistory'));
   loadConnections();
   start();
-  setInterval(function () { if (started && conn.state === $.signalR.connectionState.connected) hub.invoke('KeepAlive'); }, 60000);
+  // The ASP.NET session lasts one minute (SessionLogic); a hub call keeps it alive.
+  setInterval(function () { if (started && conn.state === $.signalR.connectionState.connected) hub.invoke('KeepAlive'); }, 30000);
 })(jQuery);
