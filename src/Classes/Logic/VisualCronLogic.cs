@@ -131,7 +131,8 @@ namespace VisualCronWebClient.Classes.Logic
 
         /// <summary>
         /// Disconnects every server of the session, without telling the browser: this runs at
-        /// logout and at session end, when no page listens.
+        /// logout and at session end, when no page listens. Then the session's connections are
+        /// saved to its profile; at logout the profile is already gone, so nothing is written.
         /// </summary>
         public static void CloseConnections(VisualCronSession session)
         {
@@ -143,6 +144,7 @@ namespace VisualCronWebClient.Classes.Logic
             {
                 connection.Connected = false;
             }
+            SessionLogic.SessionSave(session);
         }
 
         public static void SetServerState(VisualCronSession session, string userServerId, bool on)
