@@ -6,7 +6,7 @@ ROOT=$(cd "$(dirname "$0")" && pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1))}
 RUN=$ROOT/.run/$PORT
-mkdir -p "$RUN" "$ROOT/src/App_Data"
+mkdir -p "$RUN"
 sed -e "s#@ROOT@#$ROOT#g" -e "s#@RUN@#$RUN#g" -e "s#@PORT@#$PORT#g" -e "s#@FCGI_PORT@#$FCGI_PORT#g" \
     "$ROOT/nginx.conf.in" > "$RUN/nginx.conf"
 export MONO_IOMAP=all

@@ -460,7 +460,7 @@
   function onServer(id, f) { return function (serverId) { if (serverId === id()) f.apply(this, arguments); }; }
   var curServer = function () { return cur.server; };
 
-  hub.on('serverConnected', function (s) { if (s) addServer(s.UserServerId, s.Name || s.ComputerName || s.Host); });
+  hub.on('serverConnected', function (s) { if (s) addServer(s.UserServerId, s.ComputerName || s.Host); });
   hub.on('serverDisconnected', function (id) { removeServer(id); loadConnections(); });
   hub.on('serverStateChange', function (id, on) {
     srv(id).find('.srv-state').text(on ? 'On' : 'Off');

@@ -8,7 +8,6 @@ namespace VisualCronWebClient.Classes.Objects
         public ServerDTO(Server server)
         {
             UserServerId = server.UserServerId;
-            Name = server.ComputerName;
             ComputerName = server.ComputerName;
             Version = server.Version;
             On = server.On;
@@ -18,7 +17,6 @@ namespace VisualCronWebClient.Classes.Objects
         }
 
         public string UserServerId { get; set; }
-        public string Name { get; set; }
         public string ComputerName { get; set; }
         public string Version { get; set; }
         public bool On { get; set; }
