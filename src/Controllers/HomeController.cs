@@ -359,7 +359,7 @@ namespace VisualCronWebClient.Controllers
                               "response_type=code",
                               "scope=openid%20email",
                               "redirect_uri=" + RedirectUri,
-                              "state=" + state);
+                              "state=" + Uri.EscapeDataString(state));
 
             return Redirect(reUrl);
         }
@@ -418,7 +418,7 @@ namespace VisualCronWebClient.Controllers
             var reUrl =
                 string.Format("https://login.live.com/wlogin.srf?appid={0}&alg=wsignin1.0&appctx={1}&lc=1049&mkt=en-US",
                               WebConfigurationManager.AppSettings["wll_appid"],
-                              state);
+                              Uri.EscapeDataString(state));
 
             return Redirect(reUrl);
         }

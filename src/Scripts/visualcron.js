@@ -542,7 +542,6 @@
   $('#menus').load(url('ContextMenuLoader'));
   $('#output').load(url('GetOutput'));
   $('#history').load(url('JobLogHistory'));
-  loadConnections();
   start();
   // The ASP.NET session lasts one minute (SessionLogic); a hub call keeps it alive.
   setInterval(function () { if (started && conn.state === $.signalR.connectionState.connected) hub.invoke('KeepAlive'); }, 30000);

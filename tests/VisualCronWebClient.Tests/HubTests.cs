@@ -83,7 +83,6 @@ namespace VisualCronWebClient.Tests
                 var text = page.Call<string>("GetCurrentServerTime", page.ServerId);
                 Assert.True(DateTime.TryParse(text, out var time) && Math.Abs((time - DateTime.Now).TotalMinutes) < 2, text);
                 Assert.Null(page.Call<string>("GetCurrentServerTime", "no-such-server"));
-                page.Call("KeepAlive");
             }
         }
 

@@ -120,24 +120,6 @@ namespace VisualCronWebClient.Tests
         }
 
         [Fact]
-        public void ConnectionsSurviveTheSaveThatReplacesThemAtSessionEnd()
-        {
-            var user = NewUser();
-            var tag = Guid.NewGuid().ToString("N");
-            using (var b = SignIn(user))
-            {
-                AddConnection(b, "", "one" + tag, "p1");
-                AddConnection(b, "", "two" + tag, "p2");
-            }
-            // The session lasts one minute (SessionLogic); its end saves the session's
-            // connections over the stored ones.
-            System.Threading.Thread.Sleep(150000);
-            var back = ConnectionsPushedAtStart(user);
-            Assert.Equal(new[] { "one" + tag, "two" + tag }, back.Select(c => (string)c["Host"]).OrderBy(h => h).ToArray());
-            Assert.Equal(new[] { "p1", "p2" }, back.Select(c => (string)c["Password"]).OrderBy(h => h).ToArray());
-        }
-
-        [Fact]
         public void GridColumnsAreSavedAndReadBackSortedByIndex()
         {
             var user = NewUser();

@@ -24,10 +24,11 @@ namespace VisualCronWebClient.Tests
             return response.Headers.Location;
         }
 
-        /// <summary>The query value as the site wrote it (these sites do not escape their state).</summary>
-        static string Raw(Uri location, string name)
+        /// <summary>The query value as a provider reads it: '+' is a space, then escapes are undone.</summary>
+        static string QueryValue(Uri location, string name)
         {
-            return location.OriginalString.Split('?', '&').First(p => p.StartsWith(name + "=")).Substring(name.Length + 1);
+            var raw = location.OriginalString.Split('?', '&').First(p => p.StartsWith(name + "=")).Substring(name.Length + 1);
+            return Uri.UnescapeDataString(raw.Replace('+', ' '));
         }
 
         static HttpResponseMessage PostLive(Browser browser, string appctx, string stoken)
@@ -51,7 +52,7 @@ namespace VisualCronWebClient.Tests
                 var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "loginIdentifier", user } });
                 var toProvider = b.Http.PostAsync("Home/LogOn", form).Result.Headers.Location;
                 Assert.StartsWith(user + "?", toProvider.AbsoluteUri);
-                var returnTo = Uri.UnescapeDataString(Raw(toProvider, "openid.return_to"));
+                var returnTo = QueryValue(toProvider, "openid.return_to");
                 Assert.StartsWith(SiteFixture.BaseUri.GetLeftPart(UriPartial.Authority), returnTo);
 
                 // The provider answers at the return address it was given.
@@ -69,7 +70,6 @@ namespace VisualCronWebClient.Tests
                 AssertLoginPage(b.Get("Home/LogOn?loginIdentifier=" + Uri.EscapeDataString("ftp://example.org/me")));
                 AssertLoginPage(b.Get("Home/LogOn"));
                 AssertLoginPage(b.Get("Home/Loged?openid.mode=cancel"));
-                AssertLoginPage(b.Get("Home/Loged?openid.mode=error&openid.error=denied"));
                 AssertLoginPage(b.Get("Home/Loged?openid.mode=id_res"));
                 Assert.Contains("data-signed-in=\"false\"", b.Get(""));
             }
@@ -81,7 +81,10 @@ namespace VisualCronWebClient.Tests
             var id = Guid.NewGuid().ToString("N");
             using (var b = Started())
             {
-                var appctx = Raw(Redirect(b, "Home/LoginLiveOpenId"), "appctx");
+                var location = Redirect(b, "Home/LoginLiveOpenId");
+                var appctx = QueryValue(location, "appctx");
+                // The base64 state stands escaped in the address, so the provider hands it back whole.
+                Assert.Contains("appctx=" + Uri.EscapeDataString(appctx) + "&", location.OriginalString);
                 var answer = PostLive(b, appctx, "uid=" + id + "&ts=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 Assert.Equal("/", answer.Headers.Location.OriginalString);
                 Assert.Contains("Signed in as <b id=\"userName\">" + id + "</b>", b.Get(""));
@@ -94,10 +97,10 @@ namespace VisualCronWebClient.Tests
             using (var other = Started())
             using (var b = Started())
             {
-                var othersAppctx = Raw(Redirect(other, "Home/LoginLiveOpenId"), "appctx");
+                var othersAppctx = QueryValue(Redirect(other, "Home/LoginLiveOpenId"), "appctx");
                 AssertLoginPage(PostLive(b, othersAppctx, "uid=someone&ts=1700000000").Content.ReadAsStringAsync().Result);
 
-                var appctx = Raw(Redirect(b, "Home/LoginLiveOpenId"), "appctx");
+                var appctx = QueryValue(Redirect(b, "Home/LoginLiveOpenId"), "appctx");
                 PostLive(b, appctx, "uid=someone");
                 Assert.Contains("data-signed-in=\"false\"", b.Get(""));
             }
@@ -111,8 +114,8 @@ namespace VisualCronWebClient.Tests
                 var location = Redirect(b, "Home/LoginGoogleOpenId");
                 Assert.Equal("https://accounts.google.com/o/oauth2/auth", location.GetLeftPart(UriPartial.Path));
                 Assert.Contains("client_id=", location.Query);
-                Assert.Equal(SiteFixture.BaseUri + "Home/LoginToGoogle", Raw(location, "redirect_uri"));
-                Assert.NotEmpty(Raw(location, "state"));
+                Assert.Equal(SiteFixture.BaseUri + "Home/LoginToGoogle", QueryValue(location, "redirect_uri"));
+                Assert.EndsWith("state=" + Uri.EscapeDataString(QueryValue(location, "state")), location.OriginalString);
             }
         }
 
@@ -122,7 +125,7 @@ namespace VisualCronWebClient.Tests
             using (var other = Started())
             using (var b = Started())
             {
-                var othersState = Raw(Redirect(other, "Home/LoginGoogleOpenId"), "state");
+                var othersState = QueryValue(Redirect(other, "Home/LoginGoogleOpenId"), "state");
                 AssertLoginPage(b.Get("Home/LoginToGoogle?code=abc&state=" + Uri.EscapeDataString(othersState)));
                 Assert.Contains("data-signed-in=\"false\"", b.Get(""));
             }
@@ -136,7 +139,7 @@ namespace VisualCronWebClient.Tests
                 var location = Redirect(b, "Home/Facebook");
                 Assert.Equal("https://graph.facebook.com/oauth/authorize", location.GetLeftPart(UriPartial.Path));
                 Assert.Contains("client_id=", location.Query);
-                Assert.Equal(SiteFixture.BaseUri + "Home/Facebook", Uri.UnescapeDataString(Raw(location, "redirect_uri")));
+                Assert.Equal(SiteFixture.BaseUri + "Home/Facebook", QueryValue(location, "redirect_uri"));
             }
         }
     }

@@ -116,11 +116,11 @@ namespace VisualCronWebClient.Classes.Logic
                 profile = new VCUserProfile()
                 {
                     UserOpenId = userOpenId,
-                    FriendlyOpenId = friendlyUserId
+                    FriendlyOpenId = friendlyUserId,
+                    Connections = new List<ConnectionProfileDTO>()
                 };
 
-                // The new row's Id is written back into profile.Id. Connections stays unset on
-                // this path.
+                // The new row's Id is written back into profile.Id. Connections starts empty.
                 SaveProfile(profile);
             }
             else
