@@ -535,7 +535,6 @@
 
   conn.disconnected(function () {
     $('#hubState').text('Disconnected').attr('data-state', 'disconnected');
-    if (started) setTimeout(start, 5000);
   });
 
   $('#jobsTable, #tasksTable').each(function () { colset($(this)); });

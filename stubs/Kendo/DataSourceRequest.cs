@@ -30,8 +30,6 @@ namespace Kendo.Mvc.UI
         public IEnumerable Data { get; set; }
 
         public int Total { get; set; }
-
-        public object Errors { get; set; }
     }
 
     /// <summary>Binds a DataSourceRequest from the posted form or the query string.</summary>

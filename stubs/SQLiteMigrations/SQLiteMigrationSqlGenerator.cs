@@ -1,13 +1,12 @@
 // Stands in for the migration SQL generator that EF 6 lacks for SQLite: it writes the SQLite SQL
-// for what automatic migrations ask of a new or grown schema (tables, columns, indexes and the
-// migration history rows).
+// for what the automatic migration asks of a new schema (tables, indexes and the migration
+// history rows).
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.Migrations.Sql;
-using System.Globalization;
 using System.Linq;
 
 namespace SQLiteMigrations
@@ -19,14 +18,13 @@ namespace SQLiteMigrations
         {
             var operations = migrationOperations.ToList();
             // SQLite cannot add a foreign key to a table afterwards, so each key is written into
-            // the definition of its column, in CREATE TABLE or ADD COLUMN.
+            // the definition of its column in CREATE TABLE.
             var foreignKeys = operations.OfType<AddForeignKeyOperation>().ToList();
             var statements = new List<MigrationStatement>();
 
             foreach (var operation in operations)
             {
                 var createTable = operation as CreateTableOperation;
-                var addColumn = operation as AddColumnOperation;
                 var createIndex = operation as CreateIndexOperation;
                 var history = operation as HistoryOperation;
 
@@ -43,18 +41,6 @@ namespace SQLiteMigrations
                         definitions.Add("PRIMARY KEY (" + string.Join(", ", keyColumns.Select(Quote)) + ")");
                     }
                     Add(statements, "CREATE TABLE " + Quote(table) + " (" + string.Join(", ", definitions) + ")");
-                }
-                else if (addColumn != null)
-                {
-                    var table = Name(addColumn.Table);
-                    var column = addColumn.Column;
-                    // A NOT NULL column added to a table with rows needs a default for them.
-                    if (column.IsNullable == false && column.DefaultValue == null && column.DefaultValueSql == null)
-                    {
-                        column.DefaultValue = column.ClrDefaultValue;
-                    }
-                    Add(statements, "ALTER TABLE " + Quote(table) + " ADD COLUMN " +
-                                    Column(addColumn.Column, table, foreignKeys, false));
                 }
                 else if (createIndex != null)
                 {
@@ -99,15 +85,6 @@ namespace SQLiteMigrations
             }
 
             var sql = Quote(column.Name) + " " + StoreType(column.Type) + (column.IsNullable == false ? " NOT NULL" : "");
-            if (column.DefaultValueSql != null)
-            {
-                sql += " DEFAULT (" + column.DefaultValueSql + ")";
-            }
-            else if (column.DefaultValue != null)
-            {
-                sql += " DEFAULT " + Literal(column.DefaultValue);
-            }
-
             var key = foreignKeys.FirstOrDefault(k => Name(k.DependentTable) == table &&
                                                       k.DependentColumns.Count == 1 &&
                                                       k.DependentColumns[0] == column.Name);
@@ -127,16 +104,8 @@ namespace SQLiteMigrations
             switch (type)
             {
                 case PrimitiveTypeKind.Boolean: return "bit";
-                case PrimitiveTypeKind.Byte: return "tinyint";
-                case PrimitiveTypeKind.Int16: return "smallint";
                 case PrimitiveTypeKind.Int32: return "int";
-                case PrimitiveTypeKind.Int64: return "bigint";
                 case PrimitiveTypeKind.Binary: return "blob";
-                case PrimitiveTypeKind.Double: return "float";
-                case PrimitiveTypeKind.Single: return "real";
-                case PrimitiveTypeKind.Decimal: return "decimal";
-                case PrimitiveTypeKind.DateTime: return "datetime";
-                case PrimitiveTypeKind.Guid: return "uniqueidentifier";
                 default: return "nvarchar";
             }
         }
@@ -149,10 +118,7 @@ namespace SQLiteMigrations
             var bytes = value as byte[];
             if (value == null) return "NULL";
             if (bytes != null) return "X'" + BitConverter.ToString(bytes).Replace("-", "") + "'";
-            if (value is bool) return (bool)value ? "1" : "0";
-            if (value is DateTime) value = ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture);
-            if (value is string || value is Guid) return "'" + value.ToString().Replace("'", "''") + "'";
-            return Convert.ToString(value, CultureInfo.InvariantCulture);
+            return "'" + value.ToString().Replace("'", "''") + "'";
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace VisualCronAPI
             {
                 throw new AuthenticationException("Login failed: wrong user name or password");
             }
-            var server = new Server(state, user, address, port == 0 ? 16444 : port);
+            var server = new Server(state, user, address);
             lock (_servers)
             {
                 _servers.Add(server);
@@ -83,8 +83,6 @@ namespace VisualCronAPI
     {
         public string UserServerId { get; internal set; }
         public string Address { get; internal set; }
-        public int Port { get; internal set; }
-        public string UserName { get; internal set; }
     }
 
     /// <summary>One client's connection to a server; a new UserServerId on every connect.</summary>
@@ -94,12 +92,12 @@ namespace VisualCronAPI
         internal readonly UserData User;
         internal ClientConnectionClass ClientConnection;
 
-        internal Server(ServerState state, UserData user, string address, int port)
+        internal Server(ServerState state, UserData user, string address)
         {
             State = state;
             User = user;
             UserServerId = Guid.NewGuid().ToString();
-            Connection = new ServerConnection { UserServerId = UserServerId, Address = address, Port = port, UserName = user.Name };
+            Connection = new ServerConnection { UserServerId = UserServerId, Address = address };
             Jobs = new Jobs(this);
             Log = new Log(this);
             Processes = new Processes(this);

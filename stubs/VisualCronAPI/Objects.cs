@@ -57,7 +57,6 @@ namespace VisualCron
         public string CreatedBy { get; set; }
         public string ModifiedBy { get; set; }
         public ExitCodeClass.ExitCodeResultT Result { get; set; }
-        public int ExitCode { get; set; }
         /// <summary>Seconds the last run took.</summary>
         public double ExecutionTime { get; set; }
         public bool Running { get; set; }
@@ -113,7 +112,6 @@ namespace VisualCron
         public DateTime DateLastExecution { get; set; }
         public ExitCodeClass.ExitCodeResultT Result { get; set; }
         public int ExitCode { get; set; }
-        public double ExecutionTime { get; set; }
         public bool Running { get; set; }
         /// <summary>The output of the last run, null before the first.</summary>
         public LogTaskOutputClass Output { get; set; }
@@ -125,7 +123,16 @@ namespace VisualCron
         public string StandardError { get; set; }
     }
 
-    public class VCJobProcessClass
+    /// <summary>What the end of a job's or a task's run reads and sets (ServerState.EndRun).</summary>
+    internal interface IRun
+    {
+        DateTime Started { get; }
+        int ExitCode { get; }
+        double ExecutionTime { set; }
+        ExitCodeClass.ExitCodeResultT ExitCodeResult { set; }
+    }
+
+    public class VCJobProcessClass : IRun
     {
         public int Id { get; set; }
         /// <summary>The execution id; the job's task processes and log rows carry it too.</summary>
@@ -138,7 +145,7 @@ namespace VisualCron
         internal volatile bool Stopping;
     }
 
-    public class VCTaskProcessClass
+    public class VCTaskProcessClass : IRun
     {
         public Guid UniqueId { get; set; }
         public string JobId { get; set; }
@@ -221,7 +228,7 @@ namespace VisualCron
 
     public class CertificateClass
     {
-        public enum CertificateT { Authority, Personal }
+        public enum CertificateT { Authority }
 
         public string Id { get; set; }
         public CertificateT Type { get; set; }
@@ -252,7 +259,7 @@ namespace VisualCron
 
     public class ConditionClass
     {
-        public enum ConditionT { FileExists, ProcessRunning, Variable }
+        public enum ConditionT { FileExists, ProcessRunning }
 
         public string Id { get; set; }
         public string Description { get; set; }
@@ -266,9 +273,8 @@ namespace VisualCron
 
     public class ConnectionClass
     {
-        public enum ProtocolT { FTP, SFTP, HTTP, SMTP }
+        public enum ProtocolT { FTP, SFTP }
 
-        public string Id { get; set; }
         public string Name { get; set; }
         public ProtocolT ProtocolType { get; set; }
         public string Address { get; set; }
@@ -296,7 +302,6 @@ namespace VisualCron
 
     public class NetworkDriveClass
     {
-        public string Id { get; set; }
         public string Drive { get; set; }
         public string Path { get; set; }
         /// <summary>The id of the credential used to map the drive.</summary>
@@ -308,19 +313,16 @@ namespace VisualCron
 
     public class TaskNotificationClass
     {
-        public string Id { get; set; }
         public TaskClass Task { get; set; }
     }
 
     public class PGPKeyRingClass
     {
-        public string Id { get; set; }
         public string Name { get; set; }
     }
 
     public class UserVariableClass
     {
-        public string Id { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
         public string ObjectType { get; set; }
@@ -331,7 +333,6 @@ namespace VisualCron
     {
         public enum ClientT { API }
 
-        public string Id { get; set; }
         public string UserId { get; set; }
         public string WindowsUserName { get; set; }
         public int SessionID { get; set; }

@@ -124,7 +124,7 @@ namespace VisualCronAPI
         {
             var connection = new ClientConnectionClass
             {
-                Id = server.UserServerId, UserId = server.User.Name, WindowsUserName = Environment.UserName,
+                UserId = server.User.Name, WindowsUserName = Environment.UserName,
                 ConnectionDate = DateTime.Now, Address = server.Connection.Address
             };
             lock (this)
@@ -200,11 +200,8 @@ namespace VisualCronAPI
                     i = tasks.FindIndex(t => t.Order >= loop.StartOrder) - 1;
                 }
             }
-            jp.ExecutionTime = (DateTime.Now - jp.Started).TotalSeconds;
-            jp.ExitCodeResult = jp.ExitCode == 0 ? R.Success : R.Failure;
-            lock (this)
+            EndRun(jp, JobProcesses, nameof(Processes.JobProcessEnded), () =>
             {
-                JobProcesses.Remove(jp);
                 JobLog.Add(new LogJobHistoryClass
                 {
                     JobId = job.Id, ExecutionId = jp.UniqueId, Started = jp.Started, ExecutionTime = jp.ExecutionTime,
@@ -212,12 +209,10 @@ namespace VisualCronAPI
                 });
                 var stats = job.Stats;
                 stats.DateLastExecution = jp.Started;
-                stats.ExitCode = jp.ExitCode;
                 stats.Result = jp.ExitCodeResult;
                 stats.ExecutionTime = jp.ExecutionTime;
                 stats.Running = JobProcesses.Any(p => p.JobId == job.Id);
-            }
-            RaiseProcess(nameof(Processes.JobProcessEnded), jp);
+            });
             Each(s => Ev.Fire(s, nameof(Server.JobNotification), job.Name, DateTime.Now.ToString(), false));
             JobChanged(job);
         }
@@ -246,11 +241,8 @@ namespace VisualCronAPI
                 output.StandardError = e.Message;
                 tp.ExitCode = -1;
             }
-            tp.ExecutionTime = (DateTime.Now - tp.Started).TotalSeconds;
-            tp.ExitCodeResult = tp.ExitCode == 0 ? R.Success : R.Failure;
-            lock (this)
+            EndRun(tp, TaskProcesses, nameof(Processes.TaskProcessEnded), () =>
             {
-                TaskProcesses.Remove(tp);
                 TaskLog.Add(new LogTaskHistoryClass
                 {
                     ExecutionId = tp.UniqueId, TaskId = task.Id, TaskPId = tp.TaskPId, Started = tp.Started,
@@ -260,13 +252,27 @@ namespace VisualCronAPI
                 stats.DateLastExecution = tp.Started;
                 stats.ExitCode = tp.ExitCode;
                 stats.Result = tp.ExitCodeResult;
-                stats.ExecutionTime = tp.ExecutionTime;
                 stats.Output = output;
                 stats.Running = TaskProcesses.Any(p => p.TaskId == task.Id);
-            }
-            RaiseProcess(nameof(Processes.TaskProcessEnded), tp);
+            });
             TaskChanged(task);
             return tp;
+        }
+
+        /// <summary>
+        /// Ends a job's or a task's run: sets its time and result, then, under the lock, takes it
+        /// off the process list and has log write its history row and stats, then raises its end.
+        /// </summary>
+        private void EndRun<T>(T run, List<T> processes, string endEvent, Action log) where T : IRun
+        {
+            run.ExecutionTime = (DateTime.Now - run.Started).TotalSeconds;
+            run.ExitCodeResult = run.ExitCode == 0 ? R.Success : R.Failure;
+            lock (this)
+            {
+                processes.Remove(run);
+                log();
+            }
+            RaiseProcess(endEvent, run);
         }
 
         /// <summary>Returns the command's exit code, or -1 when it was stopped before it started.</summary>

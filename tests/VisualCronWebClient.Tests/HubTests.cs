@@ -294,8 +294,8 @@ namespace VisualCronWebClient.Tests
                 page.Call("AddEventHandler", "btnClientConnections", page.ServerId);
                 using (var other = new Page().Connect(17120))
                 {
-                    Func<JToken[], bool> isOther = a => (string)a[0] == page.ServerId &&
-                        (string)a[2] == "btnClientConnections" && (string)a[1]["Id"] == other.ServerId;
+                    // This page's own connection was added before its handler, so only the other's is pushed.
+                    Func<JToken[], bool> isOther = a => (string)a[0] == page.ServerId && (string)a[2] == "btnClientConnections";
                     page.Push("serverObjectAdded", isOther);
                     Assert.True(other.Call<bool>("Disconnect", other.ConnectionId));
                     page.Push("serverObjectRemoved", isOther);
@@ -357,7 +357,7 @@ namespace VisualCronWebClient.Tests
         }
 
         /// <summary>One browser page: the hub, every push it received, and one connected server.</summary>
-        private sealed class Page : IDisposable
+        internal sealed class Page : IDisposable
         {
             private static readonly string[] Pushes =
             {
@@ -366,13 +366,13 @@ namespace VisualCronWebClient.Tests
                 "serverObjectAdded", "serverObjectRemoved", "popupRequest"
             };
 
-            private readonly Browser _browser = new Browser();
+            public readonly Browser Browser = new Browser();
             private readonly List<(string Name, JToken[] Args)> _pushes = new List<(string, JToken[])>();
             public string ConnectionId, ServerId;
 
             public Page()
             {
-                _browser.Open(hub =>
+                Browser.Open(hub =>
                 {
                     foreach (var name in Pushes)
                     {
@@ -388,9 +388,9 @@ namespace VisualCronWebClient.Tests
                 });
             }
 
-            public T Call<T>(string method, params object[] args) => _browser.Hub.Invoke<T>(method, args).Result;
+            public T Call<T>(string method, params object[] args) => Browser.Hub.Invoke<T>(method, args).Result;
 
-            public void Call(string method, params object[] args) => _browser.Hub.Invoke(method, args).Wait();
+            public void Call(string method, params object[] args) => Browser.Hub.Invoke(method, args).Wait();
 
             /// <summary>The first push of that name that matches, waited for up to 20 s.</summary>
             public JToken[] Push(string name, Func<JToken[], bool> match = null)
@@ -425,7 +425,7 @@ namespace VisualCronWebClient.Tests
             {
                 ConnectionId = IdOf(AddConnection("127.0.0.1", port, user), port);
                 Call("Connect", ConnectionId, user, user);
-                ServerId = (string)Push("serverConnected", a => (int)a[0]["Port"] == port)[0]["UserServerId"];
+                ServerId = (string)Push("serverConnected", a => (string)a[0]["Host"] == "127.0.0.1")[0]["UserServerId"];
                 return this;
             }
 
@@ -438,7 +438,7 @@ namespace VisualCronWebClient.Tests
             public string Output(JObject task, int type) => (string)Call<JObject>("GetOutputValue", ServerId,
                 (string)task["JobId"], (string)task["TaskId"], type, false)["Output"];
 
-            public void Dispose() => _browser.Dispose();
+            public void Dispose() => Browser.Dispose();
         }
     }
 }

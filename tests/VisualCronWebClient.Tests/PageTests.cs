@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,21 +18,6 @@ namespace VisualCronWebClient.Tests
     [Collection("site")]
     public class PageTests
     {
-        // Each test that connects uses its own port, so its scheduler state is its own.
-        private static Browser Connected(int port, out string serverId)
-        {
-            var connected = new TaskCompletionSource<string>();
-            var browser = new Browser().Open(hub =>
-                hub.On<JToken>("serverConnected", s => connected.TrySetResult((string)s["UserServerId"])));
-            var list = browser.Hub.Invoke<JArray>("AddUpdateConnection", "", "127.0.0.1", "admin", "admin",
-                port.ToString(), false, false, false, false).Result;
-            var id = (string)list.First(c => (int)c["Port"] == port)["ConnectionId"];
-            browser.Hub.Invoke("Connect", id, "", "").Wait(60000);
-            Assert.True(connected.Task.Wait(60000), "serverConnected was not pushed");
-            serverId = connected.Task.Result;
-            return browser;
-        }
-
         private static string Send(Browser browser, string path, string[] form)
         {
             var pairs = new List<KeyValuePair<string, string>>();
@@ -131,9 +114,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void ConnectionsAndServerTreeShowTheConnectedServer()
         {
-            string serverId;
-            using (var browser = Connected(18401, out serverId))
+            using (var page = new HubTests.Page().Connect(18401))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 var connections = GetOk(browser, "Home/Connections");
                 var row = Regex.Match(connections, "<tr data-connection-id[^>]*data-server-id=\"" + serverId + "\"[^>]*>").Value;
                 Assert.Contains("data-connected=\"1\"", row);
@@ -178,9 +162,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void JobsReadSortsPagesAndLinksItsIcons()
         {
-            string serverId;
-            using (var browser = Connected(18402, out serverId))
+            using (var page = new HubTests.Page().Connect(18402))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 ReadsSortedPagedWithIcons(browser, "Home/JobsRead", "JobName", 5, "serverId", serverId);
             }
         }
@@ -188,9 +173,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void TasksReadSortsPagesAndLinksItsIcons()
         {
-            string serverId;
-            using (var browser = Connected(18403, out serverId))
+            using (var page = new HubTests.Page().Connect(18403))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 var jobId = JobId(browser, serverId, "Loop three times");
                 ReadsSortedPagedWithIcons(browser, "Home/TasksRead", "TaskName", 3, "serverId", serverId, "jobId", jobId);
             }
@@ -199,9 +185,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void ServerObjectReadsGiveEachTypesObjects()
         {
-            string serverId;
-            using (var browser = Connected(18404, out serverId))
+            using (var page = new HubTests.Page().Connect(18404))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 for (var type = 0; type <= 6; type++)
                 {
                     var result = Post(browser, "Home/ServerObjectsReader", "serverId", serverId, "type", type.ToString(), "other", "cs1");
@@ -219,9 +206,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void ClientConnectionsReaderListsThisClient()
         {
-            string serverId;
-            using (var browser = Connected(18405, out serverId))
+            using (var page = new HubTests.Page().Connect(18405))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 var result = Post(browser, "Home/ClientConnectionsReader", "serverId", serverId);
                 Assert.True((int)result["Total"] >= 1 && result["Data"].Any(), result.ToString());
             }
@@ -230,9 +218,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void RunningJobsReaderShowsARunningJobInEachStyle()
         {
-            string serverId;
-            using (var browser = Connected(18406, out serverId))
+            using (var page = new HubTests.Page().Connect(18406))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 var jobId = JobId(browser, serverId, "Long running");
                 browser.Hub.Invoke("RunJob", serverId, jobId, "").Wait(60000);
                 try
@@ -257,9 +246,10 @@ namespace VisualCronWebClient.Tests
         [Fact]
         public void CheckTaskHistoryExistAnswersPerRunAndDropsBadGuids()
         {
-            string serverId;
-            using (var browser = Connected(18407, out serverId))
+            using (var page = new HubTests.Page().Connect(18407))
             {
+                var browser = page.Browser;
+                var serverId = page.ServerId;
                 var jobId = JobId(browser, serverId, "Hello world");
                 browser.Hub.Invoke("RunJob", serverId, jobId, "").Wait(60000);
                 var today = DateTime.Now.ToString("yyyy-MM-dd");

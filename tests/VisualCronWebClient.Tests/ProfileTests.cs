@@ -92,9 +92,7 @@ namespace VisualCronWebClient.Tests
             Assert.Equal(16444, (int)connection["Port"]);
 
             // The database holds neither the host nor the password as plain text.
-            var root = Environment.GetEnvironmentVariable("SITE_ROOT") ?? AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh"))) root = Path.GetDirectoryName(root);
-            var db = Path.Combine(root, "src", "App_Data", "vc.db");
+            var db = Path.Combine(SiteFixture.Root, "src", "App_Data", "vc.db");
             var bytes = new StringBuilder();
             foreach (var file in new[] { db, db + "-wal", db + "-journal" }.Where(File.Exists))
                 using (var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))

@@ -22,11 +22,20 @@ namespace VisualCronWebClient.Tests
         public static readonly Uri BaseUri = new Uri("http://127.0.0.1:" + Port + "/");
         private readonly Process _site;
 
+        /// <summary>The repository's root: the folder of start.sh above the tests (or SITE_ROOT).</summary>
+        public static string Root
+        {
+            get
+            {
+                var root = Environment.GetEnvironmentVariable("SITE_ROOT") ?? AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "start.sh"))) root = Path.GetDirectoryName(root);
+                return root;
+            }
+        }
+
         public SiteFixture()
         {
-            var root = Environment.GetEnvironmentVariable("SITE_ROOT") ?? AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh"))) root = Path.GetDirectoryName(root);
-            var start = new ProcessStartInfo("bash", "start.sh") { WorkingDirectory = root, UseShellExecute = false };
+            var start = new ProcessStartInfo("bash", "start.sh") { WorkingDirectory = Root, UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = Port.ToString();
             _site = Process.Start(start);
             // The first request compiles the views and migrates the database: allow for it.

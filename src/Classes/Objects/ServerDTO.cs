@@ -9,19 +9,11 @@ namespace VisualCronWebClient.Classes.Objects
         {
             UserServerId = server.UserServerId;
             ComputerName = server.ComputerName;
-            Version = server.Version;
-            On = server.On;
             Host = server.Connection.Address;
-            Port = server.Connection.Port;
-            UserName = server.Connection.UserName;
         }
 
         public string UserServerId { get; set; }
         public string ComputerName { get; set; }
-        public string Version { get; set; }
-        public bool On { get; set; }
         public string Host { get; set; }
-        public int Port { get; set; }
-        public string UserName { get; set; }
     }
 }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 namespace VisualCronWebClient.Classes.Objects
 {
     /// <summary>
-    /// A signed-in user's profile. Connections stays null until it is loaded from the database.
+    /// A signed-in user's profile. Connections stays null until it is loaded from the database
+    /// (a new profile starts with an empty list).
     /// </summary>
     public class VCUserProfile
     {
