@@ -37,6 +37,11 @@ namespace VisualCronWebClient.Tests
             return browser.Http.PostAsync("Home/WindowsLiveIdLogIn", form).Result;
         }
 
+        static HttpResponseMessage LoginToGoogle(Browser browser, string state, string code)
+        {
+            return browser.Http.GetAsync("Home/LoginToGoogle?state=" + Uri.EscapeDataString(state) + "&code=" + Uri.EscapeDataString(Uri.EscapeDataString(code))).Result;
+        }
+
         static void AssertLoginPage(string page)
         {
             Assert.Contains("<title>Login</title>", page);
@@ -107,7 +112,7 @@ namespace VisualCronWebClient.Tests
         }
 
         [Fact]
-        public void GoogleStartRedirectsWithClientIdReturnAddressAndState()
+        public void GoogleSignInWithTheRedirectsStateAndACodeSignsIn()
         {
             using (var b = Started())
             {
@@ -115,24 +120,33 @@ namespace VisualCronWebClient.Tests
                 Assert.Equal("https://accounts.google.com/o/oauth2/auth", location.GetLeftPart(UriPartial.Path));
                 Assert.Contains("client_id=", location.Query);
                 Assert.Equal(SiteFixture.BaseUri + "Home/LoginToGoogle", QueryValue(location, "redirect_uri"));
-                Assert.EndsWith("state=" + Uri.EscapeDataString(QueryValue(location, "state")), location.OriginalString);
+                var state = QueryValue(location, "state");
+                Assert.EndsWith("state=" + Uri.EscapeDataString(state), location.OriginalString);
+
+                // The site puts the code into its token request as it comes, so it stands escaped twice.
+                var answer = LoginToGoogle(b, state, "user_id=" + Guid.NewGuid().ToString("N") + "&email=ann@example.org");
+                Assert.Equal(302, (int)answer.StatusCode);
+                Assert.Contains("Signed in as <b id=\"userName\">ann@example.org</b>", b.Get(""));
             }
         }
 
         [Fact]
-        public void GoogleAnswerWithAnotherSessionsStateGoesBackToLogin()
+        public void GoogleAnswerWithAnotherSessionsStateOrACodeWithoutAUserDoesNotSignIn()
         {
             using (var other = Started())
             using (var b = Started())
             {
                 var othersState = QueryValue(Redirect(other, "Home/LoginGoogleOpenId"), "state");
                 AssertLoginPage(b.Get("Home/LoginToGoogle?code=abc&state=" + Uri.EscapeDataString(othersState)));
+
+                var state = QueryValue(Redirect(b, "Home/LoginGoogleOpenId"), "state");
+                Assert.Equal(500, (int)LoginToGoogle(b, state, "email=ann@example.org").StatusCode);
                 Assert.Contains("data-signed-in=\"false\"", b.Get(""));
             }
         }
 
         [Fact]
-        public void FacebookFirstVisitRedirectsToItsAuthorizationAddress()
+        public void FacebookFirstVisitRedirectsAndItsCodeSignsIn()
         {
             using (var b = Started())
             {
@@ -140,6 +154,10 @@ namespace VisualCronWebClient.Tests
                 Assert.Equal("https://graph.facebook.com/oauth/authorize", location.GetLeftPart(UriPartial.Path));
                 Assert.Contains("client_id=", location.Query);
                 Assert.Equal(SiteFixture.BaseUri + "Home/Facebook", QueryValue(location, "redirect_uri"));
+
+                var answer = b.Http.GetAsync("Home/Facebook?code=" + Uri.EscapeDataString("id=" + Guid.NewGuid().ToString("N") + "&name=Ann Lee")).Result;
+                Assert.Equal(302, (int)answer.StatusCode);
+                Assert.Contains("Signed in as <b id=\"userName\">Ann Lee</b>", b.Get(""));
             }
         }
     }
