@@ -179,6 +179,8 @@ namespace VisualCronWebClient.Tests
                 var id = (string)page.Job("Long running")["Id"];
                 page.Call("RunJob", page.ServerId, id, "");
                 page.Push("taskUpdated", a => (string)a[2]["Result"] == "Running");
+                // "Running" is pushed when the shell starts; give it time to print before the stop.
+                Thread.Sleep(1000);
                 var stopped = DateTime.UtcNow;
                 page.Call("StopJob", page.ServerId, id);
                 var job = page.Push("jobUpdated", a => (string)a[1]["Id"] == id && (string)a[1]["Status"] == "Waiting")[1];
@@ -196,6 +198,8 @@ namespace VisualCronWebClient.Tests
                 var id = (string)task["TaskId"];
                 page.Call("RunTask", page.ServerId, (string)task["JobId"], id);
                 page.Push("taskUpdated", a => (string)a[2]["Result"] == "Running");
+                // "Running" is pushed when the shell starts; give it time to print before the stop.
+                Thread.Sleep(1000);
                 var stopped = DateTime.UtcNow;
                 page.Call("StopTask", page.ServerId, (string)task["JobId"], id);
                 page.Push("taskUpdated", a => (string)a[2]["TaskId"] == id && (string)a[2]["Result"] == "Failure");
