@@ -24,6 +24,16 @@ namespace VisualCronWebClient.Tests
             return response.Headers.Location;
         }
 
+        /// <summary>The OAuth 2 start: the provider's authorization address with the client id and the site's return address.</summary>
+        static Uri ProviderRedirect(Browser browser, string path, string authorizationAddress, string returnPath)
+        {
+            var location = Redirect(browser, path);
+            Assert.Equal(authorizationAddress, location.GetLeftPart(UriPartial.Path));
+            Assert.Contains("client_id=", location.Query);
+            Assert.Equal(SiteFixture.BaseUri + returnPath, QueryValue(location, "redirect_uri"));
+            return location;
+        }
+
         /// <summary>The query value as a provider reads it: '+' is a space, then escapes are undone.</summary>
         static string QueryValue(Uri location, string name)
         {
@@ -116,10 +126,7 @@ namespace VisualCronWebClient.Tests
         {
             using (var b = Started())
             {
-                var location = Redirect(b, "Home/LoginGoogleOpenId");
-                Assert.Equal("https://accounts.google.com/o/oauth2/auth", location.GetLeftPart(UriPartial.Path));
-                Assert.Contains("client_id=", location.Query);
-                Assert.Equal(SiteFixture.BaseUri + "Home/LoginToGoogle", QueryValue(location, "redirect_uri"));
+                var location = ProviderRedirect(b, "Home/LoginGoogleOpenId", "https://accounts.google.com/o/oauth2/auth", "Home/LoginToGoogle");
                 var state = QueryValue(location, "state");
                 Assert.EndsWith("state=" + Uri.EscapeDataString(state), location.OriginalString);
 
@@ -150,10 +157,7 @@ namespace VisualCronWebClient.Tests
         {
             using (var b = Started())
             {
-                var location = Redirect(b, "Home/Facebook");
-                Assert.Equal("https://graph.facebook.com/oauth/authorize", location.GetLeftPart(UriPartial.Path));
-                Assert.Contains("client_id=", location.Query);
-                Assert.Equal(SiteFixture.BaseUri + "Home/Facebook", QueryValue(location, "redirect_uri"));
+                ProviderRedirect(b, "Home/Facebook", "https://graph.facebook.com/oauth/authorize", "Home/Facebook");
 
                 var answer = b.Http.GetAsync("Home/Facebook?code=" + Uri.EscapeDataString("id=" + Guid.NewGuid().ToString("N") + "&name=Ann Lee")).Result;
                 Assert.Equal(302, (int)answer.StatusCode);
