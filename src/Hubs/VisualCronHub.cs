@@ -17,6 +17,9 @@ namespace VisualCronWebClient.Hubs
     [HubName("visualCron")]
     public class VisualCronHub : Hub
     {
+        // The sessions and types that AddEventHandler has added handlers for.
+        private static readonly HashSet<string> _eventHandlerKeys = new HashSet<string>();
+
         // Called by javascript for starting SignalR connection
         public bool Start(string aspSessionId, int offset)
         {
@@ -109,7 +112,7 @@ namespace VisualCronWebClient.Hubs
             if (_VCSession != null)
             {
                 VCConnection c = ConnectionLogic.GetConnection(_VCSession, connectionId);
-                return VisualCronLogic.Disconnect(_VCSession, c.UserServerId);
+                return c != null && VisualCronLogic.Disconnect(_VCSession, c.UserServerId);
             }
             return false;
         }
@@ -453,6 +456,7 @@ namespace VisualCronWebClient.Hubs
         public List<CheckModel> CheckConditionsExist(string serverId)
         {
             var server = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+            if (server == null) return new List<CheckModel>();
             return
                 server.Conditions.GetAll()
                     .Select(conditionSet => new {conditionSet, existTasks = conditionSet.Conditions.Count > 0})
@@ -464,6 +468,7 @@ namespace VisualCronWebClient.Hubs
         {
             var list = new List<CheckModel>();
             var server = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
+            if (server == null) return list;
             // Lists every job process currently on the server, each marked as existing. The type
             // argument is not used.
             foreach (var task in server.Processes.GetJobProcesses())
@@ -478,84 +483,90 @@ namespace VisualCronWebClient.Hubs
         }
 
         /// <summary>
-        /// Each call adds new handlers and removes none, so calling twice for the same type
-        /// delivers every event twice. The SignalR client id is read once and captured, so events
-        /// go to the connection that subscribed. An unknown type throws.
+        /// Handlers are added once for each session and type (for variables, each server); a later
+        /// call, such as from a reloaded page, adds none. Each handler reads the session's SignalR
+        /// client id when the event comes, so events go to the session's current connection. An
+        /// unknown type throws.
         /// </summary>
         public void AddEventHandler(string objectType, string serverId)
         {
-            string signalRClientId = VisualCronLogic.GetByClientId(Context.ConnectionId).SignalRClientId;
+            var session = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            string key = session.AspNetSessionId + "|" + objectType + (objectType == "btnVariables" ? "|" + serverId : "");
+            lock (_eventHandlerKeys)
+            {
+                if (_eventHandlerKeys.Contains(key)) return;
+            }
             switch (objectType)
             {
                 case "btnCertificates":
                     VisualCronAPI.Certificates.CertificateAddedStatic += (ref Server server, CertificateClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Certificates.CertificateRemovedStatic += (ref Server server, CertificateClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Certificates.CertificateUpdatedStatic += (ref Server server, CertificateClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnConditions":
                     VisualCronAPI.Conditions.ConditionSetAddedStatic += (ref Server server, ConditionSetClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Conditions.EventConditionSetRemovedStatic += (ref Server server, ConditionSetClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Conditions.ConditionSetUpdatedStatic += (ref Server server, ConditionSetClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Conditions.ConditionAddedStatic += (ref Server server, ConditionClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Conditions.ConditionRemovedStatic += (ref Server server, ConditionClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Conditions.ConditionUpdatedStatic += (ref Server server, ConditionClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnConnections":
                     VisualCronAPI.Connections.ConnectionAddedStatic += (ref Server server, ConnectionClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Connections.ConnectionRemovedStatic += (ref Server server, ConnectionClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Connections.ConnectionUpdatedStatic += (ref Server server, ConnectionClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnCredentials":
                     VisualCronAPI.Credentials.CredentialAddedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Credentials.CredentialRemovedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Credentials.CredentialUpdatedStatic += (ref Server server, NetworkCredentialClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnNetDrives":
                     VisualCronAPI.NetworkDrives.NetworkDriveAddedStatic += (ref Server server, NetworkDriveClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.NetworkDrives.NetworkDriveRemovedStatic += (ref Server server, NetworkDriveClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.NetworkDrives.NetworkDriveUpdatedStatic += (ref Server server, NetworkDriveClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnNotification":
                     VisualCronAPI.Notifications.NotificationAddedStatic += (ref Server server, TaskNotificationClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.Notifications.NotificationRemovedStatic += (ref Server server, TaskNotificationClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.Notifications.NotificationUpdatedStatic += (ref Server server, TaskNotificationClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnPgpKeyRings":
                     VisualCronAPI.PGPKeyRings.PGPKeyRingAddedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
-                        SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     VisualCronAPI.PGPKeyRings.PGPKeyRingRemovedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, serverObject,
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                             objectType);
                     VisualCronAPI.PGPKeyRings.PGPKeyRingUpdatedStatic += (ref Server server, PGPKeyRingClass serverObject) =>
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, serverObject, objectType);
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject, objectType);
                     break;
                 case "btnVariables":
                     // Unlike the other cases, which attach to static events for all servers,
@@ -563,31 +574,31 @@ namespace VisualCronWebClient.Hubs
                     var variablesServer = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
                     variablesServer.Variables.VariableAdded +=
                         (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectAdded(signalRClientId, vCServer.UserServerId, serverObject,
+                            SignalRLogic.ServerObjectAdded(session.SignalRClientId, vCServer.UserServerId, serverObject,
                                 objectType);
                     variablesServer.Variables.VariableRemoved +=
                         (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectRemoved(signalRClientId, vCServer.UserServerId, serverObject,
+                            SignalRLogic.ServerObjectRemoved(session.SignalRClientId, vCServer.UserServerId, serverObject,
                                 objectType);
                     variablesServer.Variables.VariableUpdated +=
                         (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectUpdated(signalRClientId, vCServer.UserServerId, serverObject,
+                            SignalRLogic.ServerObjectUpdated(session.SignalRClientId, vCServer.UserServerId, serverObject,
                                 objectType);
                     break;
                 case "btnClientConnections":
                     VisualCronAPI.ClientConnections.ClientConnectionAddedStatic += (ref Server serverObject, ClientConnectionClass clientConnection) =>
                     {
-                        SignalRLogic.ServerObjectAdded(signalRClientId, serverObject.UserServerId, clientConnection,
+                        SignalRLogic.ServerObjectAdded(session.SignalRClientId, serverObject.UserServerId, clientConnection,
                             objectType);
                     };
 
                     VisualCronAPI.ClientConnections.ClientConnectionRemovedStatic+= (ref Server serverObject, ClientConnectionClass
                                                        clientConnection) => 
-                        SignalRLogic.ServerObjectRemoved(signalRClientId, serverObject.UserServerId, clientConnection, objectType);
+                        SignalRLogic.ServerObjectRemoved(session.SignalRClientId, serverObject.UserServerId, clientConnection, objectType);
                     
                     VisualCronAPI.ClientConnections.ClientConnectionUpdatedStatic += (ref Server serverObject, ClientConnectionClass clientConnection) =>
                     {
-                        SignalRLogic.ServerObjectUpdated(signalRClientId, serverObject.UserServerId, clientConnection,
+                        SignalRLogic.ServerObjectUpdated(session.SignalRClientId, serverObject.UserServerId, clientConnection,
                             objectType);
                     };
                     break;
@@ -598,7 +609,7 @@ namespace VisualCronWebClient.Hubs
                             // The elapsed time is the server's clock minus the process start, in
                             // ticks. Example: a process started 90 seconds ago gives 900,000,000
                             // ticks.
-                            SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId,
+                            SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId,
                                 new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
                                     (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
                         };
@@ -606,7 +617,7 @@ namespace VisualCronWebClient.Hubs
                     VisualCronAPI.Processes.JobProcessEndedStatic +=
                         (ref Server server, VCJobProcessClass process) =>
                         {
-                            SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId,
+                            SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId,
                                 new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
                                     (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
                         };
@@ -614,7 +625,7 @@ namespace VisualCronWebClient.Hubs
                     VisualCronAPI.Processes.JobProcessUpdatedStatic +=
                         (ref Server server, VCJobProcessClass process) =>
                         {
-                            SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId,
+                            SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId,
                                 new RunningJobsModel(process, server.Jobs.GetJobName(process.JobId),
                                     (server.ServerTime.Subtract(process.Started).Ticks)), objectType);
                         };
@@ -622,24 +633,28 @@ namespace VisualCronWebClient.Hubs
                     VisualCronAPI.Processes.TaskProcessStartedStatic +=
                         (ref Server server, VCTaskProcessClass process) =>
                         {
-                            SignalRLogic.ServerObjectAdded(signalRClientId, server.UserServerId, process, objectType);
+                            SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, process, objectType);
                         };
 
                     VisualCronAPI.Processes.TaskProcessEndedStatic +=
                         (ref Server server, VCTaskProcessClass process) =>
                         {
-                            SignalRLogic.ServerObjectRemoved(signalRClientId, server.UserServerId, process,
+                            SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, process,
                                 objectType);
                         };
 
                     VisualCronAPI.Processes.TaskProcessUpdatedStatic +=
                         (ref Server server, VCTaskProcessClass process) =>
                         {
-                            SignalRLogic.ServerObjectUpdated(signalRClientId, server.UserServerId, process, objectType);
+                            SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, process, objectType);
                         };
                     break;
                 default:
                     throw new InvalidOperationException("AddEventHandler");
+            }
+            lock (_eventHandlerKeys)
+            {
+                _eventHandlerKeys.Add(key);
             }
         }
 
@@ -687,17 +702,14 @@ namespace VisualCronWebClient.Hubs
                     var jobs = vcSession
                         .GetRunningJobsDTO(serverId).ToList();
                     var list =
-                        jobs.ToList();
+                        new List<RunningJobsModel>();
                     // Each running job is followed by its tasks, and then by the processes of each
                     // of those tasks. Example: J1, T1, T2, P(T1), P(T2), then J2.
-                    foreach (
-                        var taskModelsList in
-                            jobs.Select(
-                                jobsModel =>
-                                    vcSession.GetRunningTaskDTO(serverId, jobsModel.UniqueId).ToList()))
+                    foreach (var jobsModel in jobs)
                     {
+                        var taskModelsList = vcSession.GetRunningTaskDTO(serverId, jobsModel.UniqueId).ToList();
                         list =
-                            list.Concat(taskModelsList)
+                            list.Concat(new[] { jobsModel }).Concat(taskModelsList)
                                 .ToList();
                         list = taskModelsList.Select(
                             taskModel => vcSession.GetRunningTaskProcessDTO(serverId, taskModel.UniqueId))
@@ -712,9 +724,9 @@ namespace VisualCronWebClient.Hubs
                         vcSession.GetRunningVCJobsDTO(serverId)
                             .ToList();
                     var list =
-                        vcJobs.ToList();
+                        new List<RunningJobsModel>();
                     // Each job DTO is followed by the task processes of that job.
-                    return vcJobs.Select(jM => vcSession.GetRunningTaskProcessDTO(serverId, jM.UniqueId))
+                    return vcJobs.Select(jM => new[] { jM }.Concat(vcSession.GetRunningTaskProcessDTO(serverId, jM.UniqueId)))
                         .Aggregate(list,
                             (current, tp) => current.Concat(tp).ToList());
                 }

@@ -147,11 +147,13 @@ namespace VisualCronWebClient.Tests
                 page.Call<JArray>("GetJobHistory", page.ServerId, id, Today, Today);
                 page.Call<JArray>("GetJobHistory", page.ServerId, id, Today, Today);
                 page.Call("RunJob", page.ServerId, id, "");
-                Assert.Equal("Running", (string)page.Push("jobStarted")[1]["Result"]);
+                var started = page.Push("jobStarted")[1];
+                Assert.Equal("Running", (string)started["Result"]);
+                Assert.Equal("0", (string)started["ExitCode"]);
                 Assert.Equal("Success", (string)page.Push("jobEnded")[1]["Result"]);
                 page.Push("taskEnded", a => (string)a[1]["Name"] == "Print date");
                 Thread.Sleep(500);
-                Assert.Equal(new[] { 1, 2, 2, 1 }, new[] { "jobStarted", "taskStarted", "taskEnded", "jobEnded" }.Select(page.Count));
+                Assert.Equal(new[] { 1, 2, 2, 1 }, new[] { "jobStarted", "taskStarted", "taskEnded", "jobEnded" }.Select(n => page.Count(n)));
             }
         }
 
@@ -261,18 +263,24 @@ namespace VisualCronWebClient.Tests
         {
             using (var page = new Page().Connect(17100))
             {
-                var id = (string)page.Job("Long running")["Id"];
-                page.Call("RunJob", page.ServerId, id, "");
-                page.Push("taskUpdated", a => (string)a[2]["Result"] == "Running");
+                // Two jobs, so that the order shows which rows belong to which job.
+                var ids = new[] { "Long running", "Ask the operator" }.Select(name => (string)page.Job(name)["Id"]).ToArray();
+                foreach (var id in ids)
+                {
+                    page.Call("RunJob", page.ServerId, id, "");
+                    page.Push("taskUpdated", a => (string)a[1] == id && (string)a[2]["Result"] == "Running");
+                }
                 Func<int, IEnumerable<string>> rows = style => page.Call<JArray>("GetRunningJobs", page.ServerId, style)
                     .Select(r => (int)r["GridType"] + " " + r["Name"]);
-                Assert.Equal(new[] { "0 Long running", "1 Sleep 30", "3 Sleep 30" }, rows(0));
-                Assert.Equal(new[] { "2 Long running", "3 Sleep 30" }, rows(1));
-                Assert.Equal(new[] { "3 Sleep 30" }, rows(2));
-                var running = page.Call<JArray>("CheckRunningJobExist", page.ServerId, 0).Single();
-                Assert.True((bool)running["Exist"]);
-                page.Call("StopJob", page.ServerId, id);
-                page.Push("jobUpdated", a => (string)a[1]["Id"] == id && (string)a[1]["Status"] == "Waiting");
+                Assert.Equal(new[] { "0 Long running", "1 Sleep 30", "3 Sleep 30", "0 Ask the operator", "1 Confirm", "3 Confirm" }, rows(0));
+                Assert.Equal(new[] { "2 Long running", "3 Sleep 30", "2 Ask the operator", "3 Confirm" }, rows(1));
+                Assert.Equal(new[] { "3 Sleep 30", "3 Confirm" }, rows(2));
+                Assert.True(page.Call<JArray>("CheckRunningJobExist", page.ServerId, 0).All(r => (bool)r["Exist"]));
+                foreach (var id in ids)
+                {
+                    page.Call("StopJob", page.ServerId, id);
+                    page.Push("jobUpdated", a => (string)a[1]["Id"] == id && (string)a[1]["Status"] == "Waiting");
+                }
                 Assert.Empty(page.Call<JArray>("CheckRunningJobExist", page.ServerId, 0));
             }
         }
@@ -312,12 +320,16 @@ namespace VisualCronWebClient.Tests
         {
             using (var page = new Page().Connect(17130))
             {
+                // Asking twice, as a reloaded page does, must not double the pushes.
+                page.Call("AddEventHandler", "btnRunningJobs", page.ServerId);
                 page.Call("AddEventHandler", "btnRunningJobs", page.ServerId);
                 page.Call("RunJob", page.ServerId, (string)page.Job("Hello world")["Id"], "");
                 Func<JToken[], bool> isJob = a => (string)a[0] == page.ServerId && (string)a[2] == "btnRunningJobs" &&
                     (int?)a[1]["GridType"] == 2 && (string)a[1]["Name"] == "Hello world";
                 page.Push("serverObjectAdded", isJob);
                 page.Push("serverObjectRemoved", isJob);
+                Thread.Sleep(500);
+                Assert.Equal(1, page.Count("serverObjectAdded", isJob));
             }
         }
 
@@ -413,9 +425,9 @@ namespace VisualCronWebClient.Tests
                 }
             }
 
-            public int Count(string name)
+            public int Count(string name, Func<JToken[], bool> match = null)
             {
-                lock (_pushes) return _pushes.Count(p => p.Name == name);
+                lock (_pushes) return _pushes.Count(p => p.Name == name && (match == null || match(p.Args)));
             }
 
             public JArray AddConnection(string host, int port, string user, string id = "") =>

@@ -306,9 +306,6 @@ namespace VisualCronWebClient.Tests
                 foreach (var read in new[] { "JobsRead", "TasksRead", "ServerObjectsReader?type=0", "ClientConnectionsReader", "RunningJobsReader?type=0" })
                 {
                     var body = Send(browser, "Home/" + read, new[] { "serverId", "unknown", "jobId", "unknown" });
-                    // TasksRead answers with no body: GridDataSource.GetTasksDto walks the null that
-                    // GetTasks gives for an unknown server, and ReadData turns that into null.
-                    if (read == "TasksRead" && body == "") continue;
                     var result = JToken.Parse(body);
                     Assert.True((int)result["Total"] == 0 && !result["Data"].Any(), read + ": " + body);
                 }

@@ -77,15 +77,26 @@ namespace VisualCronWebClient.Tests
         {
             var user = NewUser();
             var tag = Guid.NewGuid().ToString("N").Substring(0, 12);
-            string hostA = "a" + tag + ".test", hostB = "b" + tag + ".test", passA = "pa" + tag, passB = "pb" + tag;
+            // A password outside ASCII comes back as it was typed.
+            string hostA = "a" + tag + ".test", hostB = "b" + tag + ".test", hostC = "c" + tag + ".test", passA = "pa" + tag, passB = "pb" + tag + "äß€";
             using (var b = SignIn(user))
             {
                 var added = AddConnection(b, "", hostA, passA).Single(c => (string)c["Host"] == hostA);
-                var changed = AddConnection(b, (string)added["ConnectionId"], hostB, passB);
-                Assert.DoesNotContain(changed, c => (string)c["Host"] == hostA);
+                // A second session of the user, started before the change, keeps the replaced row's id;
+                // changing its copy still saves it.
+                var pushed = new TaskCompletionSource<JArray>();
+                using (var stale = SignIn(user, hub => hub.On<JArray>("connectionStateChanged", l => pushed.TrySetResult(l))))
+                {
+                    Assert.True(pushed.Task.Wait(30000));
+                    var changed = AddConnection(b, (string)added["ConnectionId"], hostB, passB);
+                    Assert.DoesNotContain(changed, c => (string)c["Host"] == hostA);
+                    var old = (string)pushed.Task.Result.Single(c => (string)c["Host"] == hostA)["ConnectionId"];
+                    Assert.Contains(AddConnection(stale, old, hostC, passA), c => (string)c["Host"] == hostC);
+                }
             }
             var back = ConnectionsPushedAtStart(user);
-            var connection = back.Single(c => ((string)c["Host"]).Contains(tag));
+            Assert.Equal(new[] { hostB, hostC }, back.Select(c => (string)c["Host"]).Where(h => h.Contains(tag)).OrderBy(h => h));
+            var connection = back.Single(c => (string)c["Host"] == hostB);
             Assert.Equal(hostB, (string)connection["Host"]);
             Assert.Equal(passB, (string)connection["Password"]);
             Assert.Equal("user1", (string)connection["Username"]);

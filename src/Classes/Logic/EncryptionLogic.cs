@@ -41,7 +41,7 @@ namespace VisualCronWebClient.Classes.Logic
 				{
 					// encrypt
 					CryptoStream me = new CryptoStream(ms, k.CreateEncryptor(EncryptionPassword, iv), CryptoStreamMode.Write);
-					byte[] input = Encoding.ASCII.GetBytes(originalString);
+					byte[] input = Encoding.UTF8.GetBytes(originalString);
 					me.Write(input, 0, input.Length);
 					me.FlushFinalBlock();
 

@@ -345,8 +345,8 @@ namespace VisualCronWebClient.Classes.Logic
 
         /// <summary>
         /// ExecutionTime is in seconds. It is added to DateTime's zero value so it can be split
-        /// into h:m:s plus tenths. Only the time of day is printed, so durations of a day or more
-        /// show just the part past whole days.
+        /// into h:m:s plus tenths. The hours are counted from the ticks, so durations of a day or
+        /// more keep their whole days.
         /// </summary>
         private static JobHistory GetJobHistoryModel(string serverId, string jobId, LogJobHistoryClass jobHistory)
         {
@@ -371,8 +371,8 @@ namespace VisualCronWebClient.Classes.Logic
                 Id = jobId,
                 ServerId = serverId,
                 Started = jobHistory.Started.ToString(PageHelper.CurrentUserDateTimeFormat()),
-                ExitCode = jobHistory.ExitCode.ToString("##########", PageHelper.CurrentUserDateTimeFormat()),
-                ExecutionTime = string.Format(PageHelper.CurrentUserDateTimeFormat(), "{0:00}:{1:00}:{2:00},{3:0}", t.Hour, t.Minute, s, m),
+                ExitCode = jobHistory.ExitCode.ToString("#########0", PageHelper.CurrentUserDateTimeFormat()),
+                ExecutionTime = string.Format(PageHelper.CurrentUserDateTimeFormat(), "{0:00}:{1:00}:{2:00},{3:0}", t.Ticks / TimeSpan.TicksPerHour, t.Minute, s, m),
                 ExecutionId = jobHistory.ExecutionId.ToString()
             };
 
@@ -487,16 +487,15 @@ namespace VisualCronWebClient.Classes.Logic
                         }
                 }
 
-                // Unlike job history, tenths are not carried here. 960 ms is passed as 10 to the
-                // {3:0} format.
+                // Rounded to tenths first, so 12.96 s shows as 00:00:13,0 as in job history.
                 var t = new DateTime();
-                t = t.AddSeconds(task.ExecutionTime);
+                t = t.AddSeconds(Math.Round(task.ExecutionTime, 1));
                 // Result is replaced by an image tag whose file name is built from the word set by
                 // the switch above. So the switch must run first.
                 m.Result = "<img alt='icon' class='k-image' src='" +
                            VirtualPathUtility.ToAbsolute("~/Content/images/result/res_" + m.Result + ".png") + "'>";
                 m.ExitCode = task.ExitCode.ToString();
-                m.ExecutionTime = string.Format(PageHelper.CurrentUserDateTimeFormat(), "{0:00}:{1:00}:{2:00},{3:0}", t.Hour,
+                m.ExecutionTime = string.Format(PageHelper.CurrentUserDateTimeFormat(), "{0:00}:{1:00}:{2:00},{3:0}", t.Ticks / TimeSpan.TicksPerHour,
                     t.Minute, t.Second, Math.Round((double)t.Millisecond / 100));
                 var output = server.Log.GetTaskOutput(guid, task.TaskId.ToString(), task.TaskPId);
                 // The grid only shows whether output exists. The text itself is loaded when the
@@ -550,7 +549,8 @@ namespace VisualCronWebClient.Classes.Logic
 
         private static IEnumerable<TaskDTO> GetTasksDto(string serverId, string jobId, UrlHelper url)
         {
-            var tasks = GetTasks(serverId, jobId);
+            // GetTasks gives null for a server not in the session; that is an empty grid.
+            var tasks = GetTasks(serverId, jobId) ?? new List<TaskDTO>();
             var server = PageHelper.VisualCronSession.Servers.FirstOrDefault(s => s.UserServerId == serverId);
             foreach (var value in tasks)
             {

@@ -292,8 +292,10 @@ namespace VisualCronWebClient.Classes.Logic
             using (VCEntities context = new VCEntities())
             {
                 var connProfile = context.ConnectionProfile.FirstOrDefault(cp => cp.UserProfileId == profileId && cp.Id == id);
-                // FirstOrDefault yields null when no row matches this profile and Id; the lookup
-                // on both keys keeps one user from deleting another user's connection.
+                // FirstOrDefault yields null when no row matches this profile and Id (another
+                // session of the user already replaced it); then there is nothing to delete. The
+                // lookup on both keys keeps one user from deleting another user's connection.
+                if (connProfile == null) return;
                 context.ConnectionProfile.Remove(connProfile);
                 context.SaveChanges();
             }

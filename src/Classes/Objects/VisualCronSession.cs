@@ -13,7 +13,7 @@ using VisualCronWebClient.Models.ServerObjectModels;
 namespace VisualCronWebClient.Classes.Objects {
     public sealed class VisualCronSession : IDisposable {
         private Client _client;
-        private List<Server> _servers;
+        private List<Server> _servers = new List<Server>();
         private readonly Dictionary<string, ManualResetEvent> _serversSycnrhonized = new Dictionary<string, ManualResetEvent>();
         private IEnumerable<VCConnection> _connections;
 
@@ -106,12 +106,16 @@ namespace VisualCronWebClient.Classes.Objects {
             Task.Factory.StartNew(() => {
                 string serverId = server.UserServerId;
                 // The connected event can arrive again for a server id that is already listed.
-                // Only the first arrival adds the server and notifies the browser.
-                if (Servers.Exists(ser => ser.UserServerId == serverId)) {
-                    return;
-                }
+                // Only the first arrival adds the server and notifies the browser. Servers is
+                // replaced, not changed, under the lock, so request threads reading it meanwhile
+                // never see a list in the middle of a change.
+                lock (_serversSycnrhonized) {
+                    if (Servers.Exists(ser => ser.UserServerId == serverId)) {
+                        return;
+                    }
 
-                Servers.Add(server);
+                    _servers = new List<Server>(Servers) { server };
+                }
                 SignalRLogic.SendServerConnected(this.SignalRClientId, new ServerDTO(server));
             });
         }
@@ -128,7 +132,9 @@ namespace VisualCronWebClient.Classes.Objects {
                 string serverId = server.UserServerId;
                 // The server is removed before any notification goes out, so a browser that reacts
                 // by listing servers no longer sees it.
-                Servers.RemoveAll(x => x.UserServerId == serverId);
+                lock (_serversSycnrhonized) {
+                    _servers = Servers.Where(x => x.UserServerId != serverId).ToList();
+                }
                 // A connection error is sent only for an exceptional disconnect. The disconnected
                 // notice is always sent after it.
                 if (bolIsException) {
@@ -189,8 +195,8 @@ namespace VisualCronWebClient.Classes.Objects {
         }
 
         private static JobHistory CreateJobHistoryModel(Server server, VCJobProcessClass pc, bool isStart, string clientCulture) {
-            // The seconds are added to DateTime's zero value so that Hour, Minute and Second can
-            // be read as parts of the duration.
+            // The seconds are added to DateTime's zero value so that Minute and Second can be read
+            // as parts of the duration; the hours are counted from the ticks, so whole days stay.
             var executionTimeSpan = new DateTime();
             executionTimeSpan = executionTimeSpan.AddSeconds(pc.ExecutionTime);
 
@@ -210,8 +216,8 @@ namespace VisualCronWebClient.Classes.Objects {
                 Id = pc.JobId,
                 ServerId = server.UserServerId,
                 Started = pc.Started.ToString(PageHelper.CurrentUserDateTimeFormat(clientCulture)),
-                ExitCode = pc.ExitCode.ToString("##########", PageHelper.CurrentUserDateTimeFormat(clientCulture)),
-                ExecutionTime = String.Format(PageHelper.CurrentUserDateTimeFormat(clientCulture), "{0:00}:{1:00}:{2:00},{3:0}", executionTimeSpan.Hour,
+                ExitCode = pc.ExitCode.ToString("#########0", PageHelper.CurrentUserDateTimeFormat(clientCulture)),
+                ExecutionTime = String.Format(PageHelper.CurrentUserDateTimeFormat(clientCulture), "{0:00}:{1:00}:{2:00},{3:0}", executionTimeSpan.Ticks / TimeSpan.TicksPerHour,
                                               executionTimeSpan.Minute, s, ms),
                 ExecutionId = pc.UniqueId.ToString()
             };
@@ -235,8 +241,9 @@ namespace VisualCronWebClient.Classes.Objects {
         /// server on a background thread.
         /// </summary>
         private static TaskHistory CreateTaskHistoryModel(Server server, VCTaskProcessClass pc, string clientCulture) {
+            // Rounded to tenths first, so that 12.96 s shows as 00:00:13,0.
             var executionTimeSpan = new DateTime();
-            executionTimeSpan = executionTimeSpan.AddSeconds(pc.ExecutionTime);
+            executionTimeSpan = executionTimeSpan.AddSeconds(Math.Round(pc.ExecutionTime, 1));
 
             var output = server.Log.GetTaskOutput(pc.UniqueId, pc.TaskId, pc.TaskPId);
             var result = "";
@@ -255,16 +262,16 @@ namespace VisualCronWebClient.Classes.Objects {
 
             var taskHistory = new TaskHistory {
                 ExecutionId = pc.UniqueId.ToString(),
-                ExecutionTime = String.Format(PageHelper.CurrentUserDateTimeFormat(clientCulture), "{0:00}:{1:00}:{2:00},{3:0}", executionTimeSpan.Hour,
+                ExecutionTime = String.Format(PageHelper.CurrentUserDateTimeFormat(clientCulture), "{0:00}:{1:00}:{2:00},{3:0}", executionTimeSpan.Ticks / TimeSpan.TicksPerHour,
                                               executionTimeSpan.Minute, executionTimeSpan.Second,
                                               Math.Round((executionTimeSpan.Millisecond / 100d))),
                 ExitCode = pc.ExitCode.ToString(),
                 JobId = pc.JobId,
                 Name = pc.Name,
                 Output =
-                    output != null && string.IsNullOrEmpty(output.StandardOutput) ? "No output" : "Double click to open",
+                    output == null || string.IsNullOrEmpty(output.StandardOutput) ? "No output" : "Double click to open",
                 OutputErr =
-                    output != null && string.IsNullOrEmpty(output.StandardError) ? "No output" : "Double click to open",
+                    output == null || string.IsNullOrEmpty(output.StandardError) ? "No output" : "Double click to open",
                 Result = result,
                 ServerId = server.UserServerId,
                 Started = pc.Started.ToString(PageHelper.CurrentUserDateTimeFormat(clientCulture)),
@@ -601,8 +608,7 @@ namespace VisualCronWebClient.Classes.Objects {
         #endregion
 
         /// <summary>
-        /// Only the client is released. The per-server events in _serversSycnrhonized are left as
-        /// they are.
+        /// Releases the client and the per-server events in _serversSycnrhonized.
         /// </summary>
         void Dispose(bool disposing) {
             if (!disposing) {
@@ -610,6 +616,11 @@ namespace VisualCronWebClient.Classes.Objects {
             }
             if (_client != null) {
                 _client.Dispose();
+            }
+            lock (_serversSycnrhonized) {
+                foreach (var manualResetEvent in _serversSycnrhonized.Values) {
+                    manualResetEvent.Dispose();
+                }
             }
         }
 
