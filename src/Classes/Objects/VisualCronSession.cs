@@ -34,8 +34,8 @@ namespace VisualCronWebClient.Classes.Objects {
         }
 
         public List<Server> Servers {
-            // Created on first use, so this never returns null.
-            get { return _servers ?? (_servers = new List<Server>()); }
+            // Made with the session and only ever replaced by a new list, so this never returns null.
+            get { return _servers; }
         }
 
         public List<VCConnection> Connections {
