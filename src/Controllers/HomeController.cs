@@ -161,7 +161,7 @@ namespace VisualCronWebClient.Controllers
 
         public PartialViewResult TreeServersPartial(string server, string serverId)
         {
-            var model = GetTreeSeversModel(server, serverId);
+            var model = GetTreeServersModel(server, serverId);
             return PartialView("Partial/TreeServersPartial", model);
         }
 
@@ -491,7 +491,7 @@ namespace VisualCronWebClient.Controllers
             return connections;
         }
 
-        private static BaseModel GetTreeSeversModel(string server, string serverId)
+        private static BaseModel GetTreeServersModel(string server, string serverId)
         {
             var model = new BaseModel
             {

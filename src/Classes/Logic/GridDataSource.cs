@@ -407,10 +407,10 @@ namespace VisualCronWebClient.Classes.Logic
         private static void ResetHistoryEvents(VisualCronSession vcSession, Server server)
         {
             RemoveHistoryEvents(vcSession, server);
-            AddedHistoryEvents(vcSession, server);
+            AddHistoryEvents(vcSession, server);
         }
 
-        private static void AddedHistoryEvents(VisualCronSession vcSession, Server server)
+        private static void AddHistoryEvents(VisualCronSession vcSession, Server server)
         {
             server.Processes.JobProcessStarted += vcSession.Job_Started;
             server.Processes.JobProcessEnded += vcSession.Job_Ended;

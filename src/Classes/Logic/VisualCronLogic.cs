@@ -97,7 +97,7 @@ namespace VisualCronWebClient.Classes.Logic
                 server.TaskAdded += session.Task_Added;
                 server.TaskRemoved += session.Task_Removed;
                 server.TaskUpdated += session.Task_Updated;
-                server.ServerStateChanged += session.Clinet_EventOnServerStateChange;
+                server.ServerStateChanged += session.Client_EventOnServerStateChange;
                 server.JobNotification += session.JobNotification;
                 server.PopupRequest += session.PopupRequest;
 

@@ -14,7 +14,7 @@ namespace VisualCronWebClient.Classes.Objects {
     public sealed class VisualCronSession : IDisposable {
         private Client _client;
         private List<Server> _servers = new List<Server>();
-        private readonly Dictionary<string, ManualResetEvent> _serversSycnrhonized = new Dictionary<string, ManualResetEvent>();
+        private readonly Dictionary<string, ManualResetEvent> _serversSynchronized = new Dictionary<string, ManualResetEvent>();
         private IEnumerable<VCConnection> _connections;
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace VisualCronWebClient.Classes.Objects {
                 // Only the first arrival adds the server and notifies the browser. Servers is
                 // replaced, not changed, under the lock, so request threads reading it meanwhile
                 // never see a list in the middle of a change.
-                lock (_serversSycnrhonized) {
+                lock (_serversSynchronized) {
                     if (Servers.Exists(ser => ser.UserServerId == serverId)) {
                         return;
                     }
@@ -120,8 +120,8 @@ namespace VisualCronWebClient.Classes.Objects {
             });
         }
 
-        public void Clinet_EventOnServerStateChange(string UserServerId, bool serverOn) {
-            SignalRLogic.SendServerStateChange(this.SignalRClientId, UserServerId, serverOn);
+        public void Client_EventOnServerStateChange(string userServerId, bool serverOn) {
+            SignalRLogic.SendServerStateChange(this.SignalRClientId, userServerId, serverOn);
         }
 
         public void Client_EventOnDisconnect(ref Client client, ref Server s, bool bolIsException, string strError,
@@ -132,7 +132,7 @@ namespace VisualCronWebClient.Classes.Objects {
                 string serverId = server.UserServerId;
                 // The server is removed before any notification goes out, so a browser that reacts
                 // by listing servers no longer sees it.
-                lock (_serversSycnrhonized) {
+                lock (_serversSynchronized) {
                     _servers = Servers.Where(x => x.UserServerId != serverId).ToList();
                 }
                 // A connection error is sent only for an exceptional disconnect. The disconnected
@@ -157,16 +157,16 @@ namespace VisualCronWebClient.Classes.Objects {
             SignalRLogic.SendJobUpdated(server, this.SignalRClientId, userServerId, new JobDTO(userServerId, job));
         }
 
-        public void Task_Added(string serverId, string jobId, TaskClass task, Boolean isTakRunning) {
-            SignalRLogic.SendTaskAdded(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTakRunning));
+        public void Task_Added(string serverId, string jobId, TaskClass task, Boolean isTaskRunning) {
+            SignalRLogic.SendTaskAdded(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTaskRunning));
         }
 
-        public void Task_Removed(string serverId, string jobId, TaskClass task, bool isTakRunning) {
-            SignalRLogic.SendTaskRemoved(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTakRunning));
+        public void Task_Removed(string serverId, string jobId, TaskClass task, bool isTaskRunning) {
+            SignalRLogic.SendTaskRemoved(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTaskRunning));
         }
 
-        public void Task_Updated(string serverId, string jobId, TaskClass task, bool isTakRunning) {
-            SignalRLogic.SendTaskUpdated(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTakRunning));
+        public void Task_Updated(string serverId, string jobId, TaskClass task, bool isTaskRunning) {
+            SignalRLogic.SendTaskUpdated(this.SignalRClientId, serverId, jobId, new TaskDTO(task, isTaskRunning));
         }
 
         public void ConnectionStateChanged() {
@@ -317,12 +317,12 @@ namespace VisualCronWebClient.Classes.Objects {
         public ManualResetEvent GetServerSynchronized(string userServerId) {
             ManualResetEvent manualResetEvent = null;
 
-            lock (_serversSycnrhonized) {
-                if (_serversSycnrhonized.ContainsKey(userServerId)) {
-                    manualResetEvent = _serversSycnrhonized[userServerId];
+            lock (_serversSynchronized) {
+                if (_serversSynchronized.ContainsKey(userServerId)) {
+                    manualResetEvent = _serversSynchronized[userServerId];
                 }
                 else {
-                    manualResetEvent = _serversSycnrhonized[userServerId] = new ManualResetEvent(false);
+                    manualResetEvent = _serversSynchronized[userServerId] = new ManualResetEvent(false);
                 }
             }
             return manualResetEvent;
@@ -608,7 +608,7 @@ namespace VisualCronWebClient.Classes.Objects {
         #endregion
 
         /// <summary>
-        /// Releases the client and the per-server events in _serversSycnrhonized.
+        /// Releases the client and the per-server events in _serversSynchronized.
         /// </summary>
         void Dispose(bool disposing) {
             if (!disposing) {
@@ -617,8 +617,8 @@ namespace VisualCronWebClient.Classes.Objects {
             if (_client != null) {
                 _client.Dispose();
             }
-            lock (_serversSycnrhonized) {
-                foreach (var manualResetEvent in _serversSycnrhonized.Values) {
+            lock (_serversSynchronized) {
+                foreach (var manualResetEvent in _serversSynchronized.Values) {
                     manualResetEvent.Dispose();
                 }
             }
