@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using VisualCronWebClient.Classes.Common;
 using VisualCronWebClient.Classes.Helpers;
 using VisualCronWebClient.Classes.Objects;
 using System.ComponentModel.DataAnnotations;
@@ -47,7 +48,7 @@ namespace VisualCronWebClient.Models
         /// </summary>
         public static int VC_CONNECTION_DEFAULT_PORT
         {
-            get { return 16444; }
+            get { return Constants.VC_CONNECTION_DEFAULT_PORT; }
         }
 
         public string ServerId { get; set; }

@@ -475,11 +475,6 @@ namespace VisualCronAPI
             return word;
         }
 
-        public static string GetWord(string word, int languageId)
-        {
-            return word;
-        }
-
         public static string GetProtocolTypeString(ConnectionClass.ProtocolT type)
         {
             return type.ToString();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VisualCronWebClient.Classes.Common;
 using VisualCronWebClient.Classes.Objects;
 
 namespace VisualCronWebClient.Classes.Logic
@@ -13,7 +14,7 @@ namespace VisualCronWebClient.Classes.Logic
 			// try to locate existing connection
 			VCConnection c = null;
 			int p;
-			if (!int.TryParse(port, out p)) p = 16444;
+			if (!int.TryParse(port, out p)) p = Constants.VC_CONNECTION_DEFAULT_PORT;
 			if (!string.IsNullOrEmpty(connectionId)) c = session.Connections.Find(c2=>c2.ConnectionId.ToString()==connectionId);
 
 			// if not existing, create new

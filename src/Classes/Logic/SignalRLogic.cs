@@ -140,7 +140,7 @@ namespace VisualCronWebClient.Classes.Logic
             // DateTime.MinValue marks a job that has never run; it is shown as the localized word
             // "Never" instead of a formatted date.
             job.LastRunStr = job.LastRun == DateTime.MinValue
-                ? LangAPI.GetWord("Never", 65535)
+                ? LangAPI.GetWord("Never")
                 : job.LastRun.ToString(Classes.Helpers.PageHelper.CurrentUserDateTimeFormat(userSession.ClientCulture));
 
             job.DateCreatedStr = job.DateCreated.ToString(Classes.Helpers.PageHelper.CurrentUserDateTimeFormat(userSession.ClientCulture));
@@ -229,7 +229,7 @@ namespace VisualCronWebClient.Classes.Logic
 
                 // Same rule as for jobs: DateTime.MinValue is shown as the localized "Never".
                 task.LastRunStr = task.LastRun == DateTime.MinValue
-                    ? LangAPI.GetWord("Never", 65535)
+                    ? LangAPI.GetWord("Never")
                     : task.LastRun.ToString(Classes.Helpers.PageHelper.CurrentUserDateTimeFormat(userSession.ClientCulture));
 
                 Clients.Client(clientId).taskUpdated(serverId, jobId, task);

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using VisualCron;
 using VisualCronAPI;
+using VisualCronWebClient.Classes.Common;
 using VisualCronWebClient.Classes.Helpers;
 using VisualCronWebClient.Classes.Logic;
 using VisualCronWebClient.Models;
@@ -336,10 +337,9 @@ namespace VisualCronWebClient.Classes.Objects {
             try {
                 Server server = Servers.Find(x => x.UserServerId == userServerId);
                 if (server != null) {
-                    var synchronizedObject = GetServerSynchronized(userServerId);
-                    // Waits up to 120000 ms (2 minutes) for the server's event to be set. When the
-                    // wait times out, the jobs are read anyway.
-                    synchronizedObject.WaitOne(120000);
+                    // Waits up to two minutes for the server's event to be set. When the wait
+                    // times out, the jobs are read anyway.
+                    GetServerSynchronized(userServerId).WaitOne(Constants.SERVER_SYNC_WAIT_TIMEOUT_MS);
 
                     var jobs = server.Jobs.GetAll();
                     // Only jobs that Jobs.CanListJob allows are returned.
