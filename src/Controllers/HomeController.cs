@@ -501,7 +501,7 @@ namespace VisualCronWebClient.Controllers
 
             // If several connections share the id, the last one wins; with none, only the name and
             // id are set.
-            var selectedConnection = PageHelper.VisualCronSession.Connections.Where(connections => connections.UserServerId == serverId);
+            var selectedConnection = PageHelper.VisualCronSession.Connections.Where(c => c.UserServerId == serverId);
 
             foreach (var connection in selectedConnection)
             {

@@ -81,24 +81,24 @@ namespace VisualCronWebClient.Hubs
         {
             try
             {
-                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-                if (_VCSession == null)
+                var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                if (vcSession == null)
                 {
                     throw new ArgumentException("Context.ConnectionId");
                 }
 
-                var vCConnection = ConnectionLogic.GetConnection(_VCSession, connectionId);
-                if (vCConnection == null)
+                var vcConnection = ConnectionLogic.GetConnection(vcSession, connectionId);
+                if (vcConnection == null)
                 {
                     throw new ArgumentException("connectionId");
                 }
                 
                 // An empty username or password falls back to the value stored on the saved
                 // connection, so a saved login can connect without prompting.
-                string vCUser = string.IsNullOrEmpty(username) ? vCConnection.Username : username;
-                string vCPass = string.IsNullOrEmpty(password) ? vCConnection.Password : password;
-                VisualCronLogic.Connect(vCConnection.Host, vCUser, vCPass, _VCSession, vCConnection.IsLocalServer,
-                    vCConnection.ConnectionId.ToString(), vCConnection.UseCompression, vCConnection.UseAD);
+                string vcUser = string.IsNullOrEmpty(username) ? vcConnection.Username : username;
+                string vcPass = string.IsNullOrEmpty(password) ? vcConnection.Password : password;
+                VisualCronLogic.Connect(vcConnection.Host, vcUser, vcPass, vcSession, vcConnection.IsLocalServer,
+                    vcConnection.ConnectionId.ToString(), vcConnection.UseCompression, vcConnection.UseAD);
             }
             catch (Exception e)
             {
@@ -108,11 +108,11 @@ namespace VisualCronWebClient.Hubs
 
         public bool Disconnect(string connectionId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VCConnection c = ConnectionLogic.GetConnection(_VCSession, connectionId);
-                return c != null && VisualCronLogic.Disconnect(_VCSession, c.UserServerId);
+                VCConnection c = ConnectionLogic.GetConnection(vcSession, connectionId);
+                return c != null && VisualCronLogic.Disconnect(vcSession, c.UserServerId);
             }
             return false;
         }
@@ -121,10 +121,10 @@ namespace VisualCronWebClient.Hubs
         {
             if (!(String.IsNullOrEmpty(serverId)))
             {
-                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-                if (_VCSession != null)
+                var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                if (vcSession != null)
                 {
-                    VisualCronLogic.SetServerState(_VCSession, serverId, state);
+                    VisualCronLogic.SetServerState(vcSession, serverId, state);
                 }
             }
         }
@@ -142,125 +142,125 @@ namespace VisualCronWebClient.Hubs
 
         public List<JobDTO> GetJobs(string serverId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                return _VCSession.GetJobsDTO(serverId);
+                return vcSession.GetJobsDTO(serverId);
             }
             return null;
         }
 
         public void ActivateJob(string serverId, string jobId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.JobActivate(_VCSession, serverId, jobId);
+                VisualCronLogic.JobActivate(vcSession, serverId, jobId);
             }
         }
 
         public void DeactivateJob(string serverId, string jobId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.JobDeactivate(_VCSession, serverId, jobId);
+                VisualCronLogic.JobDeactivate(vcSession, serverId, jobId);
             }
         }
 
         public void RemoveJob(string serverId, string jobId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.JobRemove(_VCSession, serverId, jobId);
+                VisualCronLogic.JobRemove(vcSession, serverId, jobId);
             }
         }
 
         public void RunJob(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.JobStart(_VCSession, serverId, jobId, taskId);
+                VisualCronLogic.JobStart(vcSession, serverId, jobId, taskId);
             }
         }
 
         public void StopJob(string serverId, string jobId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.JobStop(_VCSession, serverId, jobId);
+                VisualCronLogic.JobStop(vcSession, serverId, jobId);
             }
         }
 
         // Tasks
         public List<TaskDTO> GetTasks(string serverId, string jobId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                return _VCSession.GetTasksDTO(serverId, jobId);
+                return vcSession.GetTasksDTO(serverId, jobId);
             }
             return null;
         }
 
         public void ActivateTask(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.TaskActivate(_VCSession, serverId, taskId);
+                VisualCronLogic.TaskActivate(vcSession, serverId, taskId);
             }
         }
 
         public void DeactivateTask(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.TaskDeactivate(_VCSession, serverId, taskId);
+                VisualCronLogic.TaskDeactivate(vcSession, serverId, taskId);
             }
         }
 
         public void RunTask(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.TaskStart(_VCSession, serverId, jobId, taskId);
+                VisualCronLogic.TaskStart(vcSession, serverId, jobId, taskId);
             }
         }
 
         public void StopTask(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.TaskStop(_VCSession, serverId, jobId, taskId);
+                VisualCronLogic.TaskStop(vcSession, serverId, jobId, taskId);
             }
         }
 
         public void RemoveTask(string serverId, string jobId, string taskId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                VisualCronLogic.RemoveTask(_VCSession, serverId, taskId);
+                VisualCronLogic.RemoveTask(vcSession, serverId, taskId);
             }
         }
 
         public List<VCConnection> AddUpdateConnection(string connectionId, string host, string username, string password,
             string port, bool isLocalServer, bool useCompression, bool useAD, bool promptPassword)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
 
-            if (_VCSession != null)
+            if (vcSession != null)
             {
-                ConnectionLogic.AddUpdateConnection(_VCSession, connectionId, host, username, password, port,
+                ConnectionLogic.AddUpdateConnection(vcSession, connectionId, host, username, password, port,
                     isLocalServer, useCompression, useAD, promptPassword);
-                var connections = _VCSession.Connections;
+                var connections = vcSession.Connections;
                 // Only local (IPC) connections are renamed here. Their name becomes user@host:IPC,
                 // with an "[AD] " prefix when AD is used, and their port shows as "IPC".
                 foreach (
@@ -312,21 +312,21 @@ namespace VisualCronWebClient.Hubs
 
         public List<VCConnection> RemoveConnection(string connectionId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                ConnectionLogic.RemoveConnection(_VCSession, connectionId);
-                return _VCSession.Connections;
+                ConnectionLogic.RemoveConnection(vcSession, connectionId);
+                return vcSession.Connections;
             }
             return null;
         }
 
         public string GetCurrentServerTime(string serverId)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null)
             {
-                string time = VisualCronLogic.GetServerTime(_VCSession, serverId);
+                string time = VisualCronLogic.GetServerTime(vcSession, serverId);
                 return time;
             }
             // When no session is found, the browser receives the literal text "null", not a null
@@ -336,37 +336,37 @@ namespace VisualCronWebClient.Hubs
 
         public void SaveGridSizeColumns(int gridType, string columnName, int columnWidth)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                GridSettingLogic.SaveColumnWidth(_VCSession.Profile, gridType, columnName, columnWidth);
+                GridSettingLogic.SaveColumnWidth(vcSession.Profile, gridType, columnName, columnWidth);
             }
         }
 
         public void SaveGridHideColumns(int gridType, string columnName, bool columnHide)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                GridSettingLogic.SaveColumnVisibility(_VCSession.Profile, gridType, columnName, columnHide);
+                GridSettingLogic.SaveColumnVisibility(vcSession.Profile, gridType, columnName, columnHide);
             }
         }
 
         public void SaveGridOrderColumns(int gridType, string columnName, int columnIndex)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                GridSettingLogic.SaveColumnOrder(_VCSession.Profile, gridType, columnName, columnIndex);
+                GridSettingLogic.SaveColumnOrder(vcSession.Profile, gridType, columnName, columnIndex);
             }
         }
 
         public List<ColumnSetting> GetColumnSetting(int gridType)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                var list = GridSettingLogic.GetColumnsSetting(_VCSession.Profile, gridType);
+                var list = GridSettingLogic.GetColumnsSetting(vcSession.Profile, gridType);
                 // No saved settings yields null rather than an empty list.
                 if (list == null)
                 {
@@ -393,17 +393,17 @@ namespace VisualCronWebClient.Hubs
             // Any failure becomes a visible error text in the output pane rather than a hub error.
             try
             {
-                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
                 // Without read permission on the jobs tab, the result is empty output with the
                 // full-output button disabled.
-                if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+                if (VisualCronLogic.CheckPermissions(vcSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
                     SecPermissionsClass.ActionT.Read, true))
                 {
-                    var output = GridDataSource.GetOutput(_VCSession, serverId, jobId, taskId, type, full);
+                    var output = GridDataSource.GetOutput(vcSession, serverId, jobId, taskId, type, full);
 
                     // Decides whether the "full output" button is enabled. It is given the output
                     // already fetched.
-                    bool isEnabled = GridDataSource.GetFullOutputButtonState(_VCSession, serverId, jobId, taskId, type, output);
+                    bool isEnabled = GridDataSource.GetFullOutputButtonState(vcSession, serverId, jobId, taskId, type, output);
 
                     return new OutputModel
                     {
@@ -420,11 +420,11 @@ namespace VisualCronWebClient.Hubs
 
         public OutputModel GetHistoryOutputValue(string serverId, string taskId, string guid, OutputInfoClass.OutputT type)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (VisualCronLogic.CheckPermissions(vcSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
                 SecPermissionsClass.ActionT.Read, true))
             {
-                var output = GridDataSource.GetTaskHistoryOut(_VCSession, serverId, taskId, guid, type);
+                var output = GridDataSource.GetTaskHistoryOut(vcSession, serverId, taskId, guid, type);
                 // History output never offers the full-output button.
                 return new OutputModel { Output = output, IsEnabled = false };
             }
@@ -433,11 +433,11 @@ namespace VisualCronWebClient.Hubs
 
         public List<CheckModel> CheckTaskExist(IEnumerable<JobsData> jobsData)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
             var vcModel = new List<CheckModel>();
             foreach (var jobdata in jobsData)
             {
-                var tasks = GridDataSource.GetTasks(_VCSession, jobdata.serverId, jobdata.jobId);
+                var tasks = GridDataSource.GetTasks(vcSession, jobdata.serverId, jobdata.jobId);
                 // A null task list and an empty one both report Exist as false.
                 bool exist = tasks != null;
                 if (exist)
@@ -471,11 +471,11 @@ namespace VisualCronWebClient.Hubs
             if (server == null) return list;
             // Lists every job process currently on the server, each marked as existing. The type
             // argument is not used.
-            foreach (var task in server.Processes.GetJobProcesses())
+            foreach (var jobProcess in server.Processes.GetJobProcesses())
             {
                 list.Add(new CheckModel
                 {
-                    Id = task.UniqueId.ToString(),
+                    Id = jobProcess.UniqueId.ToString(),
                     Exist = true
                 });
             }
@@ -573,16 +573,16 @@ namespace VisualCronWebClient.Hubs
                     // variables attach to the instance events of the one server named by serverId.
                     var variablesServer = VisualCronLogic.GetServerByUserServerId(Context.ConnectionId, serverId);
                     variablesServer.Variables.VariableAdded +=
-                        (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectAdded(session.SignalRClientId, vCServer.UserServerId, serverObject,
+                        (ref Server server, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectAdded(session.SignalRClientId, server.UserServerId, serverObject,
                                 objectType);
                     variablesServer.Variables.VariableRemoved +=
-                        (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectRemoved(session.SignalRClientId, vCServer.UserServerId, serverObject,
+                        (ref Server server, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectRemoved(session.SignalRClientId, server.UserServerId, serverObject,
                                 objectType);
                     variablesServer.Variables.VariableUpdated +=
-                        (ref Server vCServer, UserVariableClass serverObject) =>
-                            SignalRLogic.ServerObjectUpdated(session.SignalRClientId, vCServer.UserServerId, serverObject,
+                        (ref Server server, UserVariableClass serverObject) =>
+                            SignalRLogic.ServerObjectUpdated(session.SignalRClientId, server.UserServerId, serverObject,
                                 objectType);
                     break;
                 case "btnClientConnections":
@@ -660,13 +660,13 @@ namespace VisualCronWebClient.Hubs
 
         public IEnumerable<JobHistory> GetJobHistory(string serverId, string jobId, string dateTimeStart, string dateTimeEnd)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (VisualCronLogic.CheckPermissions(_VCSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (VisualCronLogic.CheckPermissions(vcSession, serverId, SecPermissionsClass.PermissionT.JobsTab,
                 SecPermissionsClass.ActionT.Read, true))
             {
                 // DateTime.Parse uses the server's current culture. A string it cannot read throws
                 // back to the caller.
-                var list = GridDataSource.GetJobsHistoryModelsList(_VCSession, serverId, jobId,
+                var list = GridDataSource.GetJobsHistoryModelsList(vcSession, serverId, jobId,
                     DateTime.Parse(dateTimeStart), DateTime.Parse(dateTimeEnd));
                 return list;
             }
@@ -678,8 +678,8 @@ namespace VisualCronWebClient.Hubs
             // Any failure returns null to the browser.
             try
             {
-                var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-                return GridDataSource.GetTaskHistoryList(_VCSession, serverId, jobId, guid);
+                var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+                return GridDataSource.GetTaskHistoryList(vcSession, serverId, jobId, guid);
             }
             catch (Exception)
             {
@@ -742,19 +742,19 @@ namespace VisualCronWebClient.Hubs
 
         public void SaveClientSettings(ClientSettingsModel settings)
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                UserProfileLogic.SaveClientSettings(_VCSession.Profile, settings);
+                UserProfileLogic.SaveClientSettings(vcSession.Profile, settings);
             }
         }
 
         public ClientSettingsModel GetClientSettings()
         {
-            var _VCSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
-            if (_VCSession != null && _VCSession.Profile != null)
+            var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
+            if (vcSession != null && vcSession.Profile != null)
             {
-                return UserProfileLogic.GetClientSettings(_VCSession.Profile);
+                return UserProfileLogic.GetClientSettings(vcSession.Profile);
             }
             return null;
         }

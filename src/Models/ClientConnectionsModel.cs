@@ -15,20 +15,20 @@ namespace VisualCronWebClient.Models
         /// <summary>
         /// userName is supplied separately and is not read from the connection.
         /// </summary>
-        public ClientConnectionsModel(string userName, ClientConnectionClass connections)
+        public ClientConnectionsModel(string userName, ClientConnectionClass connection)
         {
-            if (connections == null)
+            if (connection == null)
             {
-                throw new ArgumentNullException("connections");
+                throw new ArgumentNullException("connection");
             }
 
             Name = userName;
-            WindowsUser = connections.WindowsUserName;
-            SID = connections.SessionID.ToString();
-            ClientType = connections.ClientType.ToString();
+            WindowsUser = connection.WindowsUserName;
+            SID = connection.SessionID.ToString();
+            ClientType = connection.ClientType.ToString();
             CultureInfo culture = PageHelper.CurrentUserDateTimeFormat();
-            Date = connections.ConnectionDate.ToString(culture);
-            Address = connections.Address;
+            Date = connection.ConnectionDate.ToString(culture);
+            Address = connection.Address;
         }
 
         public string Name { get; private set; }

@@ -13,23 +13,23 @@ namespace VisualCronWebClient.Models
     public class RunningJobsModel
     {
         /// <summary>
-        /// ticks is the elapsed run time passed in by the caller; it is not read from runningJobs.
+        /// ticks is the elapsed run time passed in by the caller; it is not read from jobProcess.
         /// </summary>
-        public RunningJobsModel(VCJobProcessClass runningJobs, string jobName, long ticks)
+        public RunningJobsModel(VCJobProcessClass jobProcess, string jobName, long ticks)
         {
-            if (runningJobs == null)
+            if (jobProcess == null)
             {
-                throw new ArgumentNullException("connections");
+                throw new ArgumentNullException("jobProcess");
             }
 
             GridType = RunningJobsDataType.JobProcess;
-            Id = runningJobs.Id.ToString();
+            Id = jobProcess.Id.ToString();
             Name = jobName;
             CultureInfo culture = PageHelper.CurrentUserDateTimeFormat();
-            Started = runningJobs.Started.ToString(culture);
+            Started = jobProcess.Started.ToString(culture);
             RunTime = CalcRowRunTime(ticks);
-            UniqueId = runningJobs.UniqueId.ToString();
-            JobId = runningJobs.JobId;
+            UniqueId = jobProcess.UniqueId.ToString();
+            JobId = jobProcess.JobId;
         }
 
         /// <summary>
@@ -91,15 +91,15 @@ namespace VisualCronWebClient.Models
         /// </summary>
         private static string CalcRowRunTime(long ticks)
         {
-            TimeSpan start = new TimeSpan(ticks);
-            if (start.TotalSeconds <= 0)
+            TimeSpan runTime = new TimeSpan(ticks);
+            if (runTime.TotalSeconds <= 0)
             {
                 return "00:00:00";
             }
             // Floor of TotalHours keeps whole days in the hour field, which TimeSpan.Hours would
             // drop.
-            double hours = Math.Floor(start.TotalHours);
-            string time = string.Format("{0}:{1}:{2}", hours.ToString("00"), start.Minutes.ToString("00"), start.Seconds.ToString("00"));
+            double hours = Math.Floor(runTime.TotalHours);
+            string time = string.Format("{0}:{1}:{2}", hours.ToString("00"), runTime.Minutes.ToString("00"), runTime.Seconds.ToString("00"));
             return time;
         }
 

@@ -31,13 +31,13 @@ namespace VisualCronWebClient.Classes.Logic
         /// Returns null if the server is not in the session or the call throws. Callers must check
         /// for null, not for an empty list.
         /// </summary>
-        public static List<TaskDTO> GetTasks(VisualCronSession vcCronSession, string userServerId, string jobId)
+        public static List<TaskDTO> GetTasks(VisualCronSession vcSession, string userServerId, string jobId)
         {
             try
             {
-                if (vcCronSession.Servers.Exists((s) => s.UserServerId == userServerId))
+                if (vcSession.Servers.Exists((s) => s.UserServerId == userServerId))
                 {
-                    var tasks = vcCronSession.GetTasksDTO(userServerId, jobId);
+                    var tasks = vcSession.GetTasksDTO(userServerId, jobId);
                     // The tasks are put in their execution order (Order), not in name order.
                     tasks.Sort((x, y) => x.Order.CompareTo(y.Order));
                     return tasks;
@@ -126,9 +126,9 @@ namespace VisualCronWebClient.Classes.Logic
         /// Returns "" when the server is not found. Returns "No output" when the server is found
         /// but the output is blank or missing.
         /// </summary>
-        internal static string GetOutput(VisualCronSession vcCronSession, string serverId, string jobId, string taskId, OutputInfoClass.OutputT type, bool full)
+        internal static string GetOutput(VisualCronSession vcSession, string serverId, string jobId, string taskId, OutputInfoClass.OutputT type, bool full)
         {
-            Server server = vcCronSession.Servers.FirstOrDefault(s=> s.UserServerId == serverId);
+            Server server = vcSession.Servers.FirstOrDefault(s=> s.UserServerId == serverId);
             string str = "";
 
             if (server != null)
@@ -154,18 +154,18 @@ namespace VisualCronWebClient.Classes.Logic
         /// Returns true when the full output differs from the text already shown. That means the
         /// shown text was shortened, so the button to load everything is needed.
         /// </summary>
-        internal static bool GetFullOutputButtonState(VisualCronSession vcCronSession, string serverId, string jobId, string taskId, OutputInfoClass.OutputT type, string str)
+        internal static bool GetFullOutputButtonState(VisualCronSession vcSession, string serverId, string jobId, string taskId, OutputInfoClass.OutputT type, string str)
         {
-            return GetOutput(vcCronSession, serverId, jobId, taskId, type, true) != str;
+            return GetOutput(vcSession, serverId, jobId, taskId, type, true) != str;
         }
 
         /// <summary>
         /// guid must be a valid GUID, or Guid.Parse throws FormatException before any lookup.
         /// Output types other than standard output and standard error end up as "No output".
         /// </summary>
-        internal static string GetTaskHistoryOut(VisualCronSession vcCronSession, string serverId, string taskId, string guid, OutputInfoClass.OutputT type)
+        internal static string GetTaskHistoryOut(VisualCronSession vcSession, string serverId, string taskId, string guid, OutputInfoClass.OutputT type)
         {
-            var server = vcCronSession.Servers.FirstOrDefault(s=> s.UserServerId == serverId);
+            var server = vcSession.Servers.FirstOrDefault(s=> s.UserServerId == serverId);
             var executionGuid = Guid.Parse(guid);
             var str = "";
             if (server != null)

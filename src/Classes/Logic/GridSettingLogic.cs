@@ -15,8 +15,8 @@ namespace VisualCronWebClient.Classes.Logic
                 var user = profiles.UserProfile.FirstOrDefault(p => p.UserOpenId == profile.UserOpenId);
                 if (user != null)
                 {
-                    var server = GetServerGrid(gridType, columnName, user, profiles);
-                    server.Index = columnIndex;
+                    var setting = GetServerGrid(gridType, columnName, user, profiles);
+                    setting.Index = columnIndex;
                 }
                 // Runs even when no user matches, and then saves nothing new.
                 profiles.SaveChanges();
@@ -30,9 +30,9 @@ namespace VisualCronWebClient.Classes.Logic
                 var user = profiles.UserProfile.FirstOrDefault(p => p.UserOpenId == profile.UserOpenId);
                 if (user != null)
                 {
-                    var server = GetServerGrid(gridType, columnName, user, profiles);
+                    var setting = GetServerGrid(gridType, columnName, user, profiles);
                     // Stores the hide flag as given, so true means the column is hidden.
-                    server.Visibility = columnHide;
+                    setting.Visibility = columnHide;
                 }
                 profiles.SaveChanges();
             }
@@ -45,8 +45,8 @@ namespace VisualCronWebClient.Classes.Logic
                 var user = profiles.UserProfile.FirstOrDefault(p => p.UserOpenId == profile.UserOpenId);
                 if (user != null)
                 {
-                    var server = GetServerGrid(gridType, columnName, user, profiles);
-                    server.Width = columnWidth;
+                    var setting = GetServerGrid(gridType, columnName, user, profiles);
+                    setting.Width = columnWidth;
                 }
                 profiles.SaveChanges();
             }

@@ -191,9 +191,9 @@ namespace VisualCronWebClient.Classes.Logic
         /// <summary>
         ///     When a task has started running on a server.
         /// </summary>
-        public static void SendTaskStarted(string clientId, string serverId, TaskHistory taskId)
+        public static void SendTaskStarted(string clientId, string serverId, TaskHistory task)
         {
-            Clients.Client(clientId).taskStarted(serverId, taskId);
+            Clients.Client(clientId).taskStarted(serverId, task);
         }
 
         public static void SendTaskEnded(string clientId, string serverId, TaskHistory task)

@@ -46,10 +46,10 @@ namespace VisualCronWebClient.Classes.Objects {
                     _connections = ConnectionLogic.NewConnectionsList;
                 }
 
-                var _l = _connections as IList<VCConnection> ?? _connections.ToList();
+                var connections = _connections as IList<VCConnection> ?? _connections.ToList();
                 // Display names are rebuilt on every read from the connection's current fields.
                 // Local servers end in ":IPC" and remote ones end in ":port".
-                foreach (var connection in _l) {
+                foreach (var connection in connections) {
                     if (connection.IsLocalServer) {
                         if (connection.UseAD) {
                             connection.Name = String.Format("[AD] {0}@{1}:IPC", connection.Username, connection.Host);
@@ -440,7 +440,7 @@ namespace VisualCronWebClient.Classes.Objects {
             var conditions = GetResultList<ConditionsModel>(server => {
                 var cons = server.Conditions.GetAll();
 
-                return new List<ConditionsModel>(cons.Select(cert => new ConditionsModel(cert)));
+                return new List<ConditionsModel>(cons.Select(con => new ConditionsModel(con)));
             }, userServerId);
 
             return conditions;
@@ -450,7 +450,7 @@ namespace VisualCronWebClient.Classes.Objects {
             var conditions = GetResultList<ConditionsModel>(server => {
                 var cons = server.Conditions.Get(conditionId);
 
-                return new List<ConditionsModel>(cons.Conditions.Select(cert => new ConditionsModel(cert)));
+                return new List<ConditionsModel>(cons.Conditions.Select(con => new ConditionsModel(con)));
             }, userServerId);
 
             return conditions;
@@ -527,13 +527,13 @@ namespace VisualCronWebClient.Classes.Objects {
         }
 
         internal IEnumerable<RunningJobsModel> GetRunningJobsDTO(string userServerId) {
-            var clientConnections = GetResultList<RunningJobsModel>(server => {
-                var conns = server.Processes.GetJobProcesses();
+            var runningJobs = GetResultList<RunningJobsModel>(server => {
+                var jobProcesses = server.Processes.GetJobProcesses();
 
-                return new List<RunningJobsModel>(conns.Select(rj => new RunningJobsModel(server.Jobs.Get(rj.JobId), rj.UniqueId.ToString())));
+                return new List<RunningJobsModel>(jobProcesses.Select(rj => new RunningJobsModel(server.Jobs.Get(rj.JobId), rj.UniqueId.ToString())));
             }, userServerId);
 
-            return clientConnections;
+            return runningJobs;
         }
 
         internal IEnumerable<RunningJobsModel> GetRunningVCJobsDTO(string userServerId) {

@@ -24,16 +24,16 @@ namespace VisualCronWebClient.Models.ServerObjectModels
         /// <summary>
         /// ConditionTypeIcon holds the enum name, used as the icon key.
         /// </summary>
-        public ConditionsModel(ConditionClass conditions)
+        public ConditionsModel(ConditionClass condition)
         {
-            if (conditions == null)
+            if (condition == null)
             {
-                throw new ArgumentNullException("conditions");
+                throw new ArgumentNullException("condition");
             }
 
-            Id = conditions.Id;
-            Description = conditions.Description;
-            ConditionTypeIcon = conditions.ConditionType.ToString();
+            Id = condition.Id;
+            Description = condition.Description;
+            ConditionTypeIcon = condition.ConditionType.ToString();
         }
 
         public string Id { get; private set; }
