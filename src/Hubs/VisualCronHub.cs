@@ -326,8 +326,7 @@ namespace VisualCronWebClient.Hubs
             var vcSession = VisualCronLogic.GetByClientId(Context.ConnectionId);
             if (vcSession != null)
             {
-                string time = VisualCronLogic.GetServerTime(vcSession, serverId);
-                return time;
+                return VisualCronLogic.GetServerTime(vcSession, serverId);
             }
             // When no session is found, the browser receives the literal text "null", not a null
             // value.
@@ -666,9 +665,8 @@ namespace VisualCronWebClient.Hubs
             {
                 // DateTime.Parse uses the server's current culture. A string it cannot read throws
                 // back to the caller.
-                var list = GridDataSource.GetJobsHistoryModelsList(vcSession, serverId, jobId,
+                return GridDataSource.GetJobsHistoryModelsList(vcSession, serverId, jobId,
                     DateTime.Parse(dateTimeStart), DateTime.Parse(dateTimeEnd));
-                return list;
             }
             return null;
         }

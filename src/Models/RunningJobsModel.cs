@@ -99,8 +99,7 @@ namespace VisualCronWebClient.Models
             // Floor of TotalHours keeps whole days in the hour field, which TimeSpan.Hours would
             // drop.
             double hours = Math.Floor(runTime.TotalHours);
-            string time = string.Format("{0}:{1}:{2}", hours.ToString("00"), runTime.Minutes.ToString("00"), runTime.Seconds.ToString("00"));
-            return time;
+            return string.Format("{0}:{1}:{2}", hours.ToString("00"), runTime.Minutes.ToString("00"), runTime.Seconds.ToString("00"));
         }
 
         public string Id { get; private set; }

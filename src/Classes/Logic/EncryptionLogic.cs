@@ -17,8 +17,7 @@ namespace VisualCronWebClient.Classes.Logic
 				if (password==null) throw new ArgumentNullException("AppSettings[\"encryptionKey\"]");
 
 				// convert to ascii bytes
-				byte[] w = Encoding.ASCII.GetBytes(password);
-				return w;
+				return Encoding.ASCII.GetBytes(password);
 			}
 		}
 

@@ -43,7 +43,7 @@ namespace VisualCronWebClient.Classes.Logic
                     return tasks;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return null;
@@ -139,7 +139,7 @@ namespace VisualCronWebClient.Classes.Logic
                     // failure.
                     str = server.Jobs.Tasks.GetOutputString(type, jobId, taskId, full);
                 }
-                catch (ArgumentNullException ex)
+                catch (ArgumentNullException)
                 {
                 }
                 if (string.IsNullOrWhiteSpace(str))
@@ -203,7 +203,7 @@ namespace VisualCronWebClient.Classes.Logic
             IEnumerable<JobDTO> jobs = GetJobsDto(serverId, url);
             // The projection limits the fields sent to the grid to those listed here. A new JobDTO
             // column must be added here as well, or it reaches the client empty.
-            DataSourceResult r = jobs.ToDataSourceResult(request, p => new
+            return jobs.ToDataSourceResult(request, p => new
             {
                 p.Active,
                 p.JobName,
@@ -225,14 +225,13 @@ namespace VisualCronWebClient.Classes.Logic
                 p.TasksTypeTags,
                 p.Group
             });
-            return r;
         }
 
         internal static DataSourceResult GetTasksData(DataSourceRequest request, string serverId, string jobId, UrlHelper url)
         {
             IEnumerable<TaskDTO> tasks = GetTasksDto(serverId, jobId, url);
             // Same rule as for jobs: only the listed TaskDTO fields reach the grid.
-            DataSourceResult r = tasks.ToDataSourceResult(request, p => new
+            return tasks.ToDataSourceResult(request, p => new
             {
                 p.Order,
                 p.Active,
@@ -248,7 +247,6 @@ namespace VisualCronWebClient.Classes.Logic
                 p.ExitCode,
                 p.ConditionsIcon
             });
-            return r;
         }
 
         /// <summary>
@@ -260,7 +258,7 @@ namespace VisualCronWebClient.Classes.Logic
             {
                 return action();
             }
-            catch (Exception exception)
+            catch (Exception)
             {
             }
             return null;
@@ -272,7 +270,7 @@ namespace VisualCronWebClient.Classes.Logic
             {
                 return action();
             }
-            catch (Exception exception)
+            catch (Exception)
             {
             }
             return null;
@@ -350,9 +348,7 @@ namespace VisualCronWebClient.Classes.Logic
         /// </summary>
         private static JobHistory GetJobHistoryModel(string serverId, string jobId, LogJobHistoryClass jobHistory)
         {
-            DateTime t = new DateTime();
-
-            t = t.AddSeconds(jobHistory.ExecutionTime);
+            DateTime t = new DateTime().AddSeconds(jobHistory.ExecutionTime);
             // m is the tenths of a second, rounded. 960 ms gives 9.6, which rounds to 10.
             var m = Convert.ToInt32(Math.Round((double)t.Millisecond / 100));
             int s = t.Second;
@@ -488,8 +484,7 @@ namespace VisualCronWebClient.Classes.Logic
                 }
 
                 // Rounded to tenths first, so 12.96 s shows as 00:00:13,0 as in job history.
-                var t = new DateTime();
-                t = t.AddSeconds(Math.Round(task.ExecutionTime, 1));
+                var t = new DateTime().AddSeconds(Math.Round(task.ExecutionTime, 1));
                 // Result is replaced by an image tag whose file name is built from the word set by
                 // the switch above. So the switch must run first.
                 m.Result = "<img alt='icon' class='k-image' src='" +
@@ -606,7 +601,7 @@ namespace VisualCronWebClient.Classes.Logic
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return new List<T>();

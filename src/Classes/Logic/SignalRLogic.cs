@@ -77,7 +77,7 @@ namespace VisualCronWebClient.Classes.Logic
 
                 Clients.Client(clientId).jobAdded(serverId, job);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -103,7 +103,7 @@ namespace VisualCronWebClient.Classes.Logic
 
                 Clients.Client(clientId).jobUpdated(serverId, job);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -234,7 +234,7 @@ namespace VisualCronWebClient.Classes.Logic
 
                 Clients.Client(clientId).taskUpdated(serverId, jobId, task);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }

@@ -145,16 +145,14 @@ namespace VisualCronWebClient.Classes.Logic
 
             Uri url = new Uri("https://www.googleapis.com/oauth2/v3/token");
 
-            dynamic json = GeneralHelper.PostRequest(url, parameters);
-
-            return json;
+            return GeneralHelper.PostRequest(url, parameters);
         }
 
         public static void SaveGoogleUserInfo(dynamic json)
         {
             // Looks up the id_token returned by the token exchange to get the identity of the
             // signed-in user.
-            Uri userInfoUri = new Uri(string.Format("https://www.googleapis.com/oauth2/v1/tokeninfo?id_token={0}", (json.id_token)));
+            Uri userInfoUri = new Uri(string.Format("https://www.googleapis.com/oauth2/v1/tokeninfo?id_token={0}", json.id_token));
             dynamic userInfo = GeneralHelper.GetRequest(userInfoUri);
 
             // Store the authenticated session variable, used to identify who is using web client
@@ -213,9 +211,7 @@ namespace VisualCronWebClient.Classes.Logic
 
                 if (query.Count() > 0)
                 {
-                    VCUserProfile profile = UnpackUserProfile(query.First());
-                    
-                    return profile;
+                    return UnpackUserProfile(query.First());
                 }
             }
 
@@ -238,8 +234,7 @@ namespace VisualCronWebClient.Classes.Logic
 
         private static ConnectionProfileDTO UnpackConnection(ConnectionProfile conn)
         {
-
-            ConnectionProfileDTO connection = new ConnectionProfileDTO
+            return new ConnectionProfileDTO
             {
                 Host = conn.Host,
                 IsLocalServer = conn.IsLocalConnection,
@@ -251,8 +246,6 @@ namespace VisualCronWebClient.Classes.Logic
                 PromptPassword = conn.PromptPassword,
                 UseAD = conn.UseAD
             };
-
-            return connection;
         }
 
         /// <summary>

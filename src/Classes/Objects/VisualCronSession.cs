@@ -73,7 +73,7 @@ namespace VisualCronWebClient.Classes.Objects {
                         }
                     }
                 }
-                return (_connections as List<VCConnection>);
+                return _connections as List<VCConnection>;
             }
             set { _connections = value; }
         }
@@ -198,8 +198,7 @@ namespace VisualCronWebClient.Classes.Objects {
         private static JobHistory CreateJobHistoryModel(Server server, VCJobProcessClass pc, bool isStart, string clientCulture) {
             // The seconds are added to DateTime's zero value so that Minute and Second can be read
             // as parts of the duration; the hours are counted from the ticks, so whole days stay.
-            var executionTimeSpan = new DateTime();
-            executionTimeSpan = executionTimeSpan.AddSeconds(pc.ExecutionTime);
+            var executionTimeSpan = new DateTime().AddSeconds(pc.ExecutionTime);
 
             // Rounds the milliseconds to tenths. A value of 950 ms or more rounds to 10, which
             // cannot fit one digit, so it carries into the next second. For example, 12.96 s gives
@@ -243,8 +242,7 @@ namespace VisualCronWebClient.Classes.Objects {
         /// </summary>
         private static TaskHistory CreateTaskHistoryModel(Server server, VCTaskProcessClass pc, string clientCulture) {
             // Rounded to tenths first, so that 12.96 s shows as 00:00:13,0.
-            var executionTimeSpan = new DateTime();
-            executionTimeSpan = executionTimeSpan.AddSeconds(Math.Round(pc.ExecutionTime, 1));
+            var executionTimeSpan = new DateTime().AddSeconds(Math.Round(pc.ExecutionTime, 1));
 
             var output = server.Log.GetTaskOutput(pc.UniqueId, pc.TaskId, pc.TaskPId);
             var result = "";
@@ -261,11 +259,11 @@ namespace VisualCronWebClient.Classes.Objects {
                     break;
             }
 
-            var taskHistory = new TaskHistory {
+            return new TaskHistory {
                 ExecutionId = pc.UniqueId.ToString(),
                 ExecutionTime = String.Format(PageHelper.CurrentUserDateTimeFormat(clientCulture), "{0:00}:{1:00}:{2:00},{3:0}", executionTimeSpan.Ticks / TimeSpan.TicksPerHour,
                                               executionTimeSpan.Minute, executionTimeSpan.Second,
-                                              Math.Round((executionTimeSpan.Millisecond / 100d))),
+                                              Math.Round(executionTimeSpan.Millisecond / 100d)),
                 ExitCode = pc.ExitCode.ToString(),
                 JobId = pc.JobId,
                 Name = pc.Name,
@@ -282,8 +280,6 @@ namespace VisualCronWebClient.Classes.Objects {
                     "<img alt='icon' class='k-image' src='/Home/GetTaskIcon?taskType=" +
                     server.Jobs.Tasks.Get(pc.JobId, pc.TaskId).TaskType + "'>"
             };
-
-            return taskHistory;
         }
 
         public void Job_Ended(ref Server server, VCJobProcessClass pc) {
@@ -391,7 +387,7 @@ namespace VisualCronWebClient.Classes.Objects {
                 Id = message.Id,
                 PopupResponse = new TaskPopupResponseClass {
                     TaskPopupCloseSourceType = TaskPopupResponseClass.TaskPopupCloseSourceT.CodeClose,
-                    InputValues = model.ToList().Select(s => s.GetTaskPopupInputValueClass()).ToList()
+                    InputValues = model.Select(s => s.GetTaskPopupInputValueClass()).ToList()
                 }
             };
 
